@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using static DaltaTra.NativeDisplay;
 
 namespace DaltaTra;
 

@@ -1,0 +1,2 @@
+namespace ManagedShell.Common.Enums;
+public enum IconSize {}

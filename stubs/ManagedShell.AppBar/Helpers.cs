@@ -1,0 +1,2 @@
+namespace ManagedShell.Common.Helpers;
+public static class WindowHelper {}

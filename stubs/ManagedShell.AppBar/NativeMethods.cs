@@ -1,0 +1,2 @@
+namespace ManagedShell.Interop;
+public static class NativeMethods {}

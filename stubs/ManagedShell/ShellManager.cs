@@ -1,0 +1,2 @@
+namespace ManagedShell;
+public class ShellManager { }

@@ -1,0 +1,2 @@
+namespace ManagedShell.WindowsTray;
+public class NotifyIcon {}
