@@ -4,8 +4,6 @@
  */
 namespace DaltaTra;
 
-internal enum MinimizeStyle { Windows, None, Genie, Velvet, Drift }
-
 internal static class MinimizePolicy
 {
     internal static MinimizeStyle Parse(string value) =>

@@ -253,7 +253,7 @@ internal sealed class Package {
         var levels = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { root };
         var authored = new[] { @"State\minimize-animation.txt", @"State\minimize-animation.txt.tmp",
             @"State\settings.json.tmp", @"State\clean-exit", @"State\taskbar-state.txt",
-            @"State\shell.log" };
+            @"State\shell.log", @"State\update.log" };
         // Files the shell writes while running are added to the manifest entries, so they are
         // removed too.
         foreach (var file in authored.Concat(package.Value.Split('\n'))) {

@@ -273,7 +273,7 @@ static class Update
         // Only the Folder step targeting home changes. Its Value is a newline-separated list, and
         // the new names are appended with case-insensitive duplicates removed, e.g. a\nb plus b
         // and c gives a\nb\nc.
-        var steps = receipt.Steps.Select(s => s.Change.Kind == Kind.Folder &&
+        var steps = receipt.Steps.Select(s => s.Change.Kind == Kind.Package &&
             Path.GetFullPath(s.Change.Target).Equals(home, StringComparison.OrdinalIgnoreCase)
             ? s with { Change = s.Change with { Value = string.Join(
                 '\n', s.Change.Value.Split('\n').Concat(names).Distinct(StringComparer.OrdinalIgnoreCase)) } }
@@ -293,7 +293,7 @@ static class Update
         // Returns without changes unless the receipt is complete and records a Folder step for
         // this install folder.
         if (receipt == null || !receipt.Complete ||
-            !receipt.Steps.Any(s => s.Change.Kind == Kind.Folder &&
+            !receipt.Steps.Any(s => s.Change.Kind == Kind.Package &&
                 Path.GetFullPath(s.Change.Target).Equals(home, StringComparison.OrdinalIgnoreCase)))
         {
             return;

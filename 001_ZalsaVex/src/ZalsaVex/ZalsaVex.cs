@@ -143,6 +143,8 @@ internal static class Design
         // The visual's explicit Width and Height set the output size, so a canvas made by Page
         // renders at exactly its page size.
         var size = new Size(visual.Width, visual.Height);
+        // An element that sets no size, such as the restart panel, renders at the size it asks for.
+        if (double.IsNaN(size.Width) || double.IsNaN(size.Height)) { visual.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity)); size = visual.DesiredSize; }
         // Measure, Arrange and UpdateLayout lay out an element that was never shown in a window;
         // without them RenderTargetBitmap would capture an unarranged tree.
         visual.Measure(size);
