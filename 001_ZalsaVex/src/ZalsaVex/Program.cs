@@ -14,7 +14,7 @@ namespace ZalsaVex;
 internal static class Program
 {
     [STAThread]
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         switch (args)
         {
@@ -30,20 +30,31 @@ internal static class Program
                 FinishRestore();
                 return code;
             case ["--widget"]:
-                // Salon refuses a restore while this mutex exists; a second widget leaves quietly.
-                using (var widget = new Mutex(false, @"Local\SeltabexMidnightWidget", out var created))
-                    return created ? new Application().Run(new NightWatch()) : 0;
+                return Widget();
             // The rollback helper runs from a copy without Assets, so nothing here touches them.
             case ["--update", var home, var pid] when int.TryParse(pid, out var id):
                 return Update.Run(home, id);
             case ["--rollback", var home, var pid] when int.TryParse(pid, out var id):
                 return Update.Rollback(home, id);
             case ["--shot", var directory] when !string.IsNullOrWhiteSpace(directory):
-                new Salon(null!).Shoot(directory);
-                return 0;
+                return Shoot(directory);
             default:
                 return 2;
         }
+    }
+
+    private static int Widget()
+    {
+        // Salon refuses a restore while this mutex exists; a second widget leaves quietly.
+        using var widget = new Mutex(false, @"Local\SeltabexMidnightWidget", out var created);
+        return created ? new Application().Run(new NightWatch()) : 0;
+    }
+
+    /// <summary>Renders every scene to PNG files in the directory, with no window.</summary>
+    private static int Shoot(string directory)
+    {
+        new Salon(null!).Shoot(directory);
+        return 0;
     }
 
     /// <summary>
