@@ -725,7 +725,7 @@ sealed class SettingsWindow : Window
         p.Children.Add(Section("Voice"));
         Toggle(p, "Her voice", "Japanese voice lines from the game", S.PetVoice,
             v => { S.PetVoice = v; });
-        Volume(p, "Voice volume", S.PetVolume, v => { S.PetVolume = v; });
+        Volume(p, "Voice volume", S.PetVolume, v => { S.PetVolume = v; app.Pet?.Voice.ApplyVolume(); });
         Toggle(p, "English subtitles", null, S.PetSubtitles, v => S.PetSubtitles = v);
         Toggle(p, "Japanese text under English", null, S.PetSubtitlesJa, v => S.PetSubtitlesJa = v);
         this.BuildAiCompanion(p);
