@@ -80,7 +80,14 @@ internal sealed class Affection
         AffectionPanel? card = null;
         card = new AffectionPanel(state,
             selected: () => { Save(); card?.Refresh(); app.RefreshStartGlow(); },
-            serve: () => { if (state.ServeTea(Today)) { Save(); card?.Refresh(); } });
+            serve: () =>
+            {
+                if (!state.ServeTea(Today)) return;
+                Save();
+                card?.Refresh();
+                // She reads the leaves aloud, as well as on the card.
+                app.Pet?.Note(state.Fortune, 8);
+            });
         panel = card;
         window = CompanionCard.Window("Affection", card.Card);
         window.Closed += (_, _) => { window = null; panel = null; };

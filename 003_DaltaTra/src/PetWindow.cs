@@ -93,7 +93,7 @@ internal sealed class PetWindow : Window
     {
         this.app = app;
         table = Load();
-        if (table is { Fps: > 0, Width: > 0, Height: > 0 })
+        if (table is { Fps: > 0, Width: > 0, Height: > 0, Anims: not null })
             idles = PetRoutines.Idles.Where(table.Anims.ContainsKey).ToArray();
         Ready = idles.Length > 0;
         Voice = new PetVoice(app);
@@ -250,13 +250,13 @@ internal sealed class PetWindow : Window
         if (s.Talk != null && at == Math.Min(Math.Max(0, s.Glug), order.Length - 1))
             // A take's line cuts in; her own chatter waits for a line already in hand.
             Voice.Say(s.Talk, polite: !take);
-        Show(s.Clip, frame);
+        ShowFrame(s.Clip, frame);
         at++;
         var wanted = app.Affection.Tint;
         if (wanted != tinted) { Tint(tint, wanted); tinted = wanted; }
     }
 
-    private void Show(string clip, int frame)
+    private void ShowFrame(string clip, int frame)
     {
         if (clip != cachedClip) { cache.Clear(); cachedClip = clip; }
         if (!cache.TryGetValue(frame, out var source)) cache[frame] = source = Picture(clip, frame);
@@ -302,7 +302,9 @@ internal sealed class PetWindow : Window
     private void Chatter()
     {
         if (PetPlayback.ChatterDelay(app.Settings.PetChatter, rng) is { } delay) chatter.Interval = delay;
-        if (take || dancing || held || flying || OnStage || IsTucked || app.Settings.PetQuiet) return;
+        // Chatter is not a take, and like any other it waits while she is down on the floor.
+        if (!PetPlayback.MayStart(false, take, current?.Clip) || dancing || held || flying || OnStage || IsTucked
+            || app.Settings.PetQuiet) return;
         // After enough drinks she may keel over instead; being knocked out or sick passes it
         // straight off (PetRoutines.DrinksAfter).
         var after = drinks > 0 ? PetRoutines.AfterDrink(drinks, app.Settings.PukeyMode, rng) : [];
