@@ -1,9 +1,9 @@
 /*
  * Finds USB-attached disks and asks Windows to eject them. Disks walks every disk interface and
  * maps each disk number, read by Number through the interface path, to the USB ancestor that
- * RemovableUsb accepts. Eject scans again first, so the request goes only to a drive that still
- * matches the one picked. The native structs must keep their field order and have Size set before
- * each call.
+ * RemovableUsb accepts; Scan joins the lettered volumes to those disks, one Drive per device.
+ * Eject scans again first, so the request goes only to a drive that still matches the one picked.
+ * The native structs must keep their field order and have Size set before each call.
  */
 using System;
 using System.Collections.Generic;
@@ -55,6 +55,39 @@ static partial class UsbDrives {
     // are discarded.
     return CM_Request_Device_EjectW(drive.Node, out _, veto, (uint)veto.Capacity, 0) == 0;
   }
+
+  /// <summary>
+  /// Every lettered fixed or removable volume whose disk is a USB disk from Disks, grouped per
+  /// device by Group. A volume that cannot be opened or spans no single disk is left out.
+  /// </summary>
+  internal static Drive[] Scan() {
+    var disks = Disks();
+    if (disks.Count == 0) return [];
+    var volumes = new List<(string Letter, string Label, string Instance, uint Node)>();
+    foreach (var volume in System.IO.DriveInfo.GetDrives()) {
+      // Network, optical and RAM drives are never USB disks, and opening a network letter can stall.
+      if (volume.DriveType is not (System.IO.DriveType.Removable or System.IO.DriveType.Fixed)) continue;
+      var letter = volume.Name.TrimEnd('\\');
+      if (Number(@"\\.\" + letter) is not { } number || !disks.TryGetValue(number, out var disk)) continue;
+      string label;
+      // A volume that is not ready throws here; it is still listed, under the plain name.
+      try { label = volume.VolumeLabel; } catch (Exception) { label = ""; }
+      volumes.Add((letter, label, disk.Instance, disk.Node));
+    }
+    return Group(volumes);
+  }
+
+  /// <summary>
+  /// One Drive per device (Instance and Node), its letters sorted and joined with ", ", labelled by
+  /// its first non-empty volume label or "USB drive". Devices follow their first letter, so two
+  /// scans of unchanged drives give equal records, which Eject relies on.
+  /// </summary>
+  internal static Drive[] Group(IEnumerable<(string Letter, string Label, string Instance, uint Node)> volumes) =>
+    volumes.OrderBy(v => v.Letter, StringComparer.OrdinalIgnoreCase)
+      .GroupBy(v => (v.Instance, v.Node))
+      .Select(g => new Drive(string.Join(", ", g.Select(v => v.Letter)),
+        g.Select(v => v.Label).FirstOrDefault(l => !string.IsNullOrWhiteSpace(l)) ?? "USB drive", g.Key.Instance, g.Key.Node))
+      .ToArray();
 
   static uint? Number(string path) {
     // Access 0 asks for no read or write rights, and the using declaration disposes the handle on
