@@ -74,7 +74,7 @@ sealed class FlightView : FrameworkElement
 /// </summary>
 sealed class FlightPreview : Grid
 {
-    static readonly FlightRect Window = new(32, 12, 160, 100), Button = new(101, 127, 22, 14);
+    static readonly FlightRect Resting = new(32, 12, 160, 100), Anchor = new(101, 127, 22, 14);
     /// <summary>
     /// How long Play holds the minimized end before restoring.
     /// </summary>
@@ -93,12 +93,12 @@ sealed class FlightPreview : Grid
         bar.SetResourceReference(Border.BackgroundProperty, "Wine");
         var slot = new Border
         {
-            Width = Button.Width, Height = Button.Height, CornerRadius = new CornerRadius(3),
+            Width = Anchor.Width, Height = Anchor.Height, CornerRadius = new CornerRadius(3),
             HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
-            Margin = new Thickness(Button.X, Button.Y, 0, 0),
+            Margin = new Thickness(Anchor.X, Anchor.Y, 0, 0),
         };
         slot.SetResourceReference(Border.BackgroundProperty, "Rose");
-        view = new FlightView(Picture(), style, Window, Button);
+        view = new FlightView(Picture(), style, Resting, Anchor);
         Children.Add(bar);
         Children.Add(slot);
         Children.Add(view);
