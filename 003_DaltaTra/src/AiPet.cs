@@ -90,7 +90,7 @@ static class AiPetHooks
         "    $detail = (($detail -replace '\\s+', ' ') -replace '[\\x00-\\x1f\\x7f]', '').Trim()\r\n" +
         "    if ($detail.Length -gt 1500) { $detail = $detail.Substring(0, 1500) }\r\n" +
         "    if (!$PipeName) {\r\n" +
-        "        $PipeName = 'AldeMex.AiCompanion.' + [Security.Principal.WindowsIdentity]::GetCurrent().User.Value\r\n" +
+        "        $PipeName = 'FemmeSeltabex.AiCompanion.' + [Security.Principal.WindowsIdentity]::GetCurrent().User.Value\r\n" +
         "    }\r\n" +
         "    $pipe = New-Object IO.Pipes.NamedPipeClientStream('.', $PipeName, [IO.Pipes.PipeDirection]::Out)\r\n" +
         "    try {\r\n" +

@@ -194,6 +194,21 @@ static class CompanionGameRules
     }
 
     /// <summary>
+    /// Seltabex's tic-tac-toe move: a cell that wins, else one that blocks the player's win, else
+    /// a random free cell; (-1, -1) only on a full board.
+    /// </summary>
+    internal static (int Row, int Col) TicTacToe(int[,] board, Random random)
+    {
+        if (FindTicTacToeMove(board, Seltabex) is { Row: >= 0 } win) return win;
+        if (FindTicTacToeMove(board, Player) is { Row: >= 0 } block) return block;
+        var free = new List<(int Row, int Col)>();
+        for (var row = 0; row < 3; row++)
+        for (var col = 0; col < 3; col++)
+            if (board[row, col] == 0) free.Add((row, col));
+        return free.Count == 0 ? (-1, -1) : free[random.Next(free.Count)];
+    }
+
+    /// <summary>
     /// Tries mark in each empty cell, undoing it before moving on, and returns the first cell that
     /// completes three in a row, or (-1, -1).
     /// </summary>

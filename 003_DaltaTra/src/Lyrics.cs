@@ -14,6 +14,17 @@ namespace DaltaTra;
 // is those pieces back together.
 internal sealed record LyricLine(double Start, string Text, LyricWord[] Words);
 
+// One timed word of a line, sung from Start to End (seconds), spacing included in Text.
+internal sealed record LyricWord(string Text, double Start, double End)
+{
+    /// <summary>
+    /// How much of the word is sung at the given time: 0 before Start, rising evenly to 1 at End.
+    /// A word with no length is all or nothing.
+    /// </summary>
+    public double Fill(double seconds) =>
+        End <= Start ? (seconds >= Start ? 1 : 0) : Math.Clamp((seconds - Start) / (End - Start), 0, 1);
+}
+
 // One parse done once per song, with the lines and the plain notes alike.
 internal sealed record Lrc(LyricLine[] Lines, string Plain)
 {

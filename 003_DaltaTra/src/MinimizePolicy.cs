@@ -1,6 +1,6 @@
 /*
  * Maps the setting string to a MinimizeStyle and, through IAnimationSystem, keeps the system's
- * minimize animation off while a style is active, restoring the saved value when None is chosen.
+ * minimize animation off while a style is active, restoring the saved value when Windows is chosen.
  */
 namespace DaltaTra;
 
@@ -23,11 +23,11 @@ internal static class MinimizePolicy
     internal static bool Custom(this MinimizeStyle style) =>
         style is MinimizeStyle.Genie or MinimizeStyle.Velvet or MinimizeStyle.Drift;
 
-    // Any style but None switches the system's own animation off, remembering
-    // its first value; None gives that value back.
+    // Any style but Windows switches the system's own animation off, remembering
+    // its first value; Windows gives that value back.
     internal static MinimizeStyle Apply(IAnimationSystem system, MinimizeStyle style)
     {
-        if (style == MinimizeStyle.None) { Restore(system); return style; }
+        if (style == MinimizeStyle.Windows) { Restore(system); return style; }
         // With effects off system-wide, the result is None and nothing is saved or changed.
         if (!system.EffectsEnabled) return MinimizeStyle.None;
         bool native = system.NativeEnabled;

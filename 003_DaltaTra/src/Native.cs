@@ -42,6 +42,10 @@ internal static class Native
     public const uint WM_HOTKEY = 0x0312, WM_QUIT = 0x0012;
 
     public const uint ABM_SETSTATE = 10;
+
+    /// <summary>Virtual-key codes: case labels for the switcher's hooked keys and bytes for keybd_event.</summary>
+    public const int Tab = 0x09, Shift = 0x10, Control = 0x11, Alt = 0x12, Escape = 0x1B,
+        LeftWin = 0x5B, RightWin = 0x5C, LeftAlt = 0xA4, RightAlt = 0xA5;
     public const uint KEYEVENTF_KEYUP = 0x0002;
 
     public delegate nint WndProc(nint h, uint msg, nint w, nint l);

@@ -48,7 +48,7 @@ sealed class PetGames(App app)
             return;
         }
         scores ??= Load();
-        table = new(mode ?? PetGame.Rps, Tally, React);
+        table = new(mode ?? PetGame.RockPaperScissors, Tally, React);
         window = CompanionCard.Window("Games with Seltabex", table.Card);
         window.Closed += (_, _) => { window = null; table = null; };
         window.Show();
@@ -89,7 +89,7 @@ sealed class PetGames(App app)
     {
         if (result != 0)
         {
-            app.Affection.Record(result == 1 ? AffectionAction.GameWin : AffectionAction.GameLoss);
+            app.Affection.Record(result == 1 ? AffectionAction.GameWin : AffectionAction.GamePlayed);
             var t = Tally(mode);
             scores![mode] = result switch
             {
@@ -230,7 +230,7 @@ sealed class PetGames(App app)
             moves.Clear();
             discs.Clear();
             roundResult = 0;
-            if (mode == PetGame.Rps)
+            if (mode == PetGame.RockPaperScissors)
             {
                 var row = new UniformGrid { Columns = 3 };
                 for (int i = 0; i < throws.Length; i++)
@@ -248,7 +248,7 @@ sealed class PetGames(App app)
                 BuildBoard(mode == PetGame.ConnectFour);
                 again.Visibility = Visibility.Visible;
             }
-            status.Text = mode == PetGame.Rps ? "Choose your throw."
+            status.Text = mode == PetGame.RockPaperScissors ? "Choose your throw."
                 : mode == PetGame.TicTacToe ? "Your turn · X" : "Your turn · pink";
             UpdateScore();
         }

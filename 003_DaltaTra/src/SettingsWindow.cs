@@ -569,7 +569,7 @@ sealed class SettingsWindow : Window
                 panel.Restart.Click += (_,_) => { prompt.DialogResult = true; };
                 if (prompt.ShowDialog() != true) return;
                 if (undo) up.RollBack();
-                else up.Apply(chat: true);
+                else up.Apply(manual: true);
             }
             finally
             {
@@ -712,7 +712,7 @@ sealed class SettingsWindow : Window
         p.Children.Add(Section("On your desktop"));
         // Refresh rebuilds the page after the pet is turned on or off, so all the rows below are
         // recreated from current settings.
-        Toggle(p, "Femme Seltabex on the counter", "She lives on top of your taskbar", S.PetEnabled, v => { app.SetPet(v, chat: true); Refresh(); });
+        Toggle(p, "Femme Seltabex on the counter", "She lives on top of your taskbar", S.PetEnabled, v => { app.SetPet(v, save: true); Refresh(); });
         // Pet calls use the null-conditional operator because no pet may exist; the setting is
         // still stored and saved.
         Choice(p, "Size", new[] { ("s","Small"),("m","Medium"),("l","Large") }, S.PetSize, v => { S.PetSize = v; app.Pet?.Resize(); });
@@ -759,7 +759,7 @@ sealed class SettingsWindow : Window
             {
                 // The player exposes only a flip, so it is called only when the box and the player
                 // disagree; a second flip would undo the change.
-                if (on != this.app.Music.Playing) this.app.Music.Toggle(manual: true);
+                if (on != this.app.Music.Playing) this.app.Music.Toggle(save: true);
             });
         Toggle(p, "Play when the shell starts", "Off: music only plays when you put it on",
             this.S.MusicAtStartup, v => this.S.MusicAtStartup = v);
@@ -805,8 +805,8 @@ sealed class SettingsWindow : Window
         var status = CompanionCard.Text("", 13, "Dim");
         var install = CompanionCard.Button("Install hooks");
         var remove = CompanionCard.Button("Remove hooks");
-        install.Click += (_,_) => status.Text = AiPetHooks.Edit(add: true);
-        remove.Click += (_,_) => status.Text = AiPetHooks.Edit(add: false);
+        install.Click += (_,_) => status.Text = AiPetHooks.Edit(install: true);
+        remove.Click += (_,_) => status.Text = AiPetHooks.Edit(install: false);
         row.Margin = new Thickness(5, 8, 0, 6);
         row.Children.Add(install);
         row.Children.Add(remove);

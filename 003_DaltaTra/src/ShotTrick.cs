@@ -82,7 +82,7 @@ sealed class ShotTrick : Window
         if (open != null) { open.Activate(); return; }
         // If there is no pet, one is requested; if it is still missing or not ready, no window
         // opens.
-        if (app.Pet == null) app.SetPet(show: true, demand: true);
+        if (app.Pet == null) app.SetPet(true);
         var p = app.Pet;
         if (p == null || !p.Ready) return;
         open = new ShotTrick(app, p);

@@ -47,7 +47,7 @@ namespace DaltaTra
         {
             get
             {
-                if (Pin != null && !pinIconLoaded) { pinIconLoaded = true; pinIcon = ShellIcons.Get(Pin, Taskbar.IconSize); }
+                if (Pin != null && !pinIconLoaded) { pinIconLoaded = true; pinIcon = ShellIcons.Get(Pin, 48); }
                 return pinIcon ?? Windows.FirstOrDefault(w => w.Icon != null)?.Icon;
             }
         }
@@ -71,7 +71,7 @@ namespace DaltaTra
         /// minimizing it.
         /// </summary>
         internal ApplicationWindow? SingleWindowToMinimize => Windows.Count == 1
-            && (Windows[0].State == ApplicationWindow.WindowState.Active || Windows[0].Handle == Win32.Foreground.Last)
+            && (Windows[0].State == ApplicationWindow.WindowState.Active || Windows[0].Handle == Foreground.Last)
             && !Windows[0].IsMinimized ? Windows[0] : null;
 
         public void Click()
@@ -83,7 +83,7 @@ namespace DaltaTra
                 else Activate(Windows[0]);
                 return;
             }
-            var active = Windows.FindIndex(w => w.State == ApplicationWindow.WindowState.Active || w.Handle == Win32.Foreground.Last);
+            var active = Windows.FindIndex(w => w.State == ApplicationWindow.WindowState.Active || w.Handle == Foreground.Last);
             // Example: with three windows and index 1 active, cycle becomes 2. With none active,
             // the stored cycle is reduced modulo the count in case windows have closed since.
             cycle = active >= 0 ? (active + 1) % Windows.Count : cycle % Windows.Count;

@@ -15,6 +15,13 @@ internal static class WidgetRules
     /// </summary>
     internal static bool CanKeep(bool excluded, bool hasFlag, int? flag) => !excluded && (!hasFlag || flag == 1);
 
+    /// <summary>
+    /// Every known id exactly once: those in the saved order first, in that order, then the rest in
+    /// their given order. Unknown and repeated saved ids are dropped; null keeps the given order.
+    /// </summary>
+    internal static string[] Order(IEnumerable<string>? saved, string[] ids) =>
+        (saved ?? []).Intersect(ids).Union(ids).ToArray();
+
     // Newest first, capped at the history size
     internal static void Push<T>(System.Collections.Generic.List<T> history, T clip)
     {

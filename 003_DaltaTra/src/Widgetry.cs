@@ -116,7 +116,7 @@ internal sealed class ClipboardWidget : IBarWidget
         try
         {
             bool skip = IsClipboardFormatAvailable(exclude), dated = IsClipboardFormatAvailable(include);
-            if (skip || !dated) return WidgetRules.CanKeep(skip, dated);
+            if (skip || !dated) return WidgetRules.CanKeep(skip, dated, null);
             nint handle = GetClipboardData(include);
             if (handle == 0 || GlobalSize(handle) < 4) return false;
             nint memory = GlobalLock(handle);

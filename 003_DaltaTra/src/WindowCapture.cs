@@ -86,7 +86,7 @@ internal static class WindowCapture
     /// </summary>
     internal static FlightRect? Bounds(nint hwnd)
     {
-        if (IsIconic(hwnd) || DwmGetWindowAttribute(hwnd, 9, out var rect,
+        if (IsIconic(hwnd) || DwmGetWindowAttribute(hwnd, 9, out Native.RECT rect,
                 Marshal.SizeOf<Native.RECT>()) != 0 || rect.Right <= rect.Left || rect.Bottom <= rect.Top)
             return null;
         return new FlightRect(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top);

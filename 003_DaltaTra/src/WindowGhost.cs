@@ -36,7 +36,7 @@ static class WindowGhost
     [StructLayout(LayoutKind.Sequential)] struct Margins { public int Left, Right, Top, Bottom; }
 
     internal static Task Show(WindowCapture.Snapshot snapshot, FlightRect anchor,
-        MinimizeStyle style, bool restoring, CancellationToken stop, nint target = 0)
+        MinimizeStyle style, bool restoring, CancellationToken stop = default, nint target = 0)
     {
         // Continuations run asynchronously, so awaiting callers never resume inline on the lane.
         // The finally block completes the task even if Run throws or returns early. TrySetResult
