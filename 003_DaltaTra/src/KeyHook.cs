@@ -17,7 +17,6 @@ namespace DaltaTra;
 internal sealed class KeyHook : IDisposable
 {
     const int WH_KEYBOARD_LL = 13;
-    const int LeftWin = 0x5B, RightWin = 0x5C;
     const uint Extended = 0x01, AltDown = 0x20, Up = 0x80, KEYEVENTF_EXTENDEDKEY = 0x0001;
     /// <summary>An unassigned virtual key: pressed between the Windows key's down and up, it
     /// makes a chord that nothing answers.</summary>
@@ -96,7 +95,7 @@ internal sealed class KeyHook : IDisposable
         bool heldDown, bool winOpensStart, Func<bool> switcherClaims)
     {
         if (ours) return Verdict.Pass;
-        if (vk is LeftWin or RightWin)
+        if (vk is Native.LeftWin or Native.RightWin)
         {
             if (down)
             {
