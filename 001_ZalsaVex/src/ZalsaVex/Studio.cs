@@ -19,11 +19,11 @@ namespace ZalsaVex;
 
 /// <summary>
 /// Resolves asset names by joining them to the folder it was built with. It does not check that the
-/// file exists.
+/// file exists. Names written with backslashes resolve on any system.
 /// </summary>
 internal sealed class FolderLibrary(string folder) : ILibrary
 {
-    public string PathOf(string asset) => Path.Combine(folder, asset);
+    public string PathOf(string asset) => Path.Combine(folder, asset.Replace('\\', Path.DirectorySeparatorChar));
 }
 
 internal static class Studio
