@@ -24,7 +24,7 @@ static class ShellIcons
     static extern nint SHGetFileInfoW(string path, uint attributes, ref ShellFileInfo info, uint size, uint flags);
     [DllImport("user32.dll")] static extern bool DestroyIcon(nint icon);
     [DllImport("gdi32.dll")] static extern int GetObjectW(nint obj, int size, out BitmapHeader bitmap);
-    [DllImport("gdi32.dll")] static extern int GetDIBits(nint dc, nint bitmap, uint start, uint lines, byte[] bits, ref BitmapInfo info, uint usage);
+    [DllImport("gdi32.dll")] static extern int GetDIBits(nint dc, nint bitmap, uint start, uint lines, byte[] bits, ref WindowCapture.BitmapInfo info, uint usage);
     [DllImport("gdi32.dll")] static extern nint CreateCompatibleDC(nint dc);
     [DllImport("gdi32.dll")] static extern bool DeleteDC(nint dc);
     [DllImport("gdi32.dll")] static extern bool DeleteObject(nint obj);
@@ -114,7 +114,7 @@ static class ShellIcons
     static BitmapSource? Pixels(nint bitmap)
     {
         if (GetObjectW(bitmap, Marshal.SizeOf<BitmapHeader>(), out var header) == 0 || header.Width <= 0 || header.Height <= 0) return null;
-        var info = new BitmapInfo { Size = 40, Width = header.Width, Height = -header.Height, Planes = 1, Bits = 32 };
+        var info = new WindowCapture.BitmapInfo { Size = 40, Width = header.Width, Height = -header.Height, Planes = 1, Bits = 32 };
         var bits = new byte[header.Width * header.Height * 4];
         nint dc = CreateCompatibleDC(0);
         try { if (GetDIBits(dc, bitmap, 0, (uint)header.Height, bits, ref info, 0) != header.Height) return null; }
@@ -151,19 +151,6 @@ static class ShellIcons
         public int Type, Width, Height, WidthBytes;
         public ushort Planes, BitsPixel;
         public nint Bits;
-    }
-
-    /// <summary>
-    /// BITMAPINFOHEADER followed by one colour entry, as GetDIBits expects.
-    /// </summary>
-    struct BitmapInfo
-    {
-        public uint Size;
-        public int Width, Height;
-        public ushort Planes, Bits;
-        public uint Compression, SizeImage;
-        public int XPelsPerMeter, YPelsPerMeter;
-        public uint ColorsUsed, ColorsImportant, Color;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

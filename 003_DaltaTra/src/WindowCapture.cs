@@ -136,7 +136,7 @@ internal static class WindowCapture
     /// BITMAPINFOHEADER layout followed by one colour entry. Capture fills only Size, Width,
     /// Height, Planes and Bits.
     /// </summary>
-    private struct BitmapInfo
+    internal struct BitmapInfo
     {
         public uint Size;
         public int Width, Height;
