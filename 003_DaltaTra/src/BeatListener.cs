@@ -354,15 +354,17 @@ internal sealed class BeatTracker
         }
         if (r[0] <= 1e-12) { Doubt(); return; }
         // A lag is backed by its double too, and leans towards 120 bpm by one octave's spread,
-        // which settles between a tempo and its half or double.
-        double Score(int lag) => (r[lag] + 0.5 * r[2 * lag]) * Math.Exp(-0.5 * Math.Pow(Math.Log2(60 * fps / lag / Likeliest), 2));
+        // which settles between a tempo and its half or double. A beat that falls between two
+        // whole frames splits its peak over both, so each lag is read as its two best of three.
+        double Near(int lag) => r[lag - 1] + r[lag] + r[lag + 1] - Math.Min(r[lag], Math.Min(r[lag - 1], r[lag + 1]));
+        double Score(int lag) => (Near(lag) + 0.5 * Near(2 * lag)) * Math.Exp(-0.5 * Math.Pow(Math.Log2(60 * fps / lag / Likeliest), 2));
         int best = shortest;
         for (int lag = shortest + 1; lag <= longest; lag++) if (Score(lag) > Score(best)) best = lag;
         if (r[best] / r[0] < Steady) { Doubt(); return; }
         // The tempo is read where the autocorrelation peaks near the furthest multiple of the lag
         // that fits (up to four beats), which divides the error of whole frames by that multiple.
-        int times = Math.Clamp((r.Length - 2) / (best + 1), 1, 4), top = best * times;
-        for (int lag = top - times; lag <= top + times; lag++)
+        int times = Math.Clamp((r.Length - 2) / (best + 1), 1, 4), center = best * times, top = center;
+        for (int lag = center - times; lag <= center + times; lag++)
             if (lag > 0 && lag < r.Length - 1 && r[lag] > r[top]) top = lag;
         double beatFrames = (top + Peak(r[top - 1], r[top], r[top + 1])) / times;
 

@@ -55,6 +55,10 @@ public sealed class ShellAudioInputTests
     [Theory]
     [InlineData(120, 0.0)]
     [InlineData(128, 0.137)]
+    // A tempo whose refined peak lies off the first lag's multiple, and one whose beat splits
+    // over two whole frames while its half tempo does not.
+    [InlineData(75.5, 0.31)]
+    [InlineData(156, 0.0)]
     public void TrackerLocksOnTempoAndPhase(double trackBpm, double offset)
     {
         var tracker = new BeatTracker(Rate);
