@@ -4,84 +4,61 @@
  * LRC lyrics and their word fill, the notes feed, the date deck's calendar page and postcards, the
  * record light's accent, the volume wheel, and the pet's three games.
  */
-using System.Reflection;
+extern alias shell;
 using System.Text.Json;
 using DaltaTra;
 using Xunit;
+// The setup compiles its own DaltaTra.IAnimationSystem, MinimizeStyle and MinimizePolicy, so the
+// shell's are named through its alias.
+using IAnimationSystem = shell::DaltaTra.IAnimationSystem;
+using MinimizePolicy = shell::DaltaTra.MinimizePolicy;
+using MinimizeStyle = shell::DaltaTra.MinimizeStyle;
 
 namespace Seltabex.Tests;
 
 public sealed class ShellRulesTests
 {
-    // The setup compiles its own DaltaTra.IAnimationSystem, MinimizeStyle and MinimizePolicy, so
-    // their names are ambiguous here: the shell's are reached through its assembly.
-    private static readonly Assembly Shell = typeof(SeltabexSettings).Assembly;
-    private static readonly Type Style = Shell.GetType("DaltaTra.MinimizeStyle")!;
-
     /// <summary>The system's minimize animation switch, recording each change made to it.</summary>
-    public class Animations : DispatchProxy
+    private sealed class Animations(bool effects, bool native, bool? original = null) : IAnimationSystem
     {
         public readonly List<string> Calls = [];
-        public bool Effects, Native;
-        public bool? Original;
-
-        public static Animations Of(bool effects, bool native, bool? original = null)
-        {
-            var system = (Animations)DispatchProxy.Create(Shell.GetType("DaltaTra.IAnimationSystem")!, typeof(Animations));
-            (system.Effects, system.Native, system.Original) = (effects, native, original);
-            return system;
-        }
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            switch (method!.Name)
-            {
-                case "get_EffectsEnabled": return Effects;
-                case "get_NativeEnabled": return Native;
-                case "get_Original": return Original;
-                case "Save": Original = (bool)args![0]!; break;
-                case "Set": Native = (bool)args![0]!; break;
-                case "Forget": Original = null; break;
-            }
-            Calls.Add(string.Join(" ", [method.Name, .. args!]));
-            return null;
-        }
+        public bool EffectsEnabled => effects;
+        public bool NativeEnabled => native;
+        public bool? Original => original;
+        public void Save(bool value) { original = value; Calls.Add($"Save {value}"); }
+        public void Set(bool enabled) { native = enabled; Calls.Add($"Set {enabled}"); }
+        public void Forget() { original = null; Calls.Add("Forget"); }
     }
-
-    private static object? Policy(string name, params object[] args) => Shell.GetType("DaltaTra.MinimizePolicy")!
-        .GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args);
-
-    private static string Apply(Animations system, string style) => Policy("Apply", system, Enum.Parse(Style, style))!.ToString()!;
 
     [Fact]
     public void StylesSwitchTheNativeAnimationOffOnceAndWindowsRestoresItOnce()
     {
-        var system = Animations.Of(effects: true, native: true);
-        Assert.Equal("None", Apply(system, "None"));
-        Assert.Equal("Genie", Apply(system, "Genie"));
+        var system = new Animations(effects: true, native: true);
+        Assert.Equal(MinimizeStyle.None, MinimizePolicy.Apply(system, MinimizeStyle.None));
+        Assert.Equal(MinimizeStyle.Genie, MinimizePolicy.Apply(system, MinimizeStyle.Genie));
         Assert.Equal(["Save True", "Set False"], system.Calls);
-        Assert.Equal([false, true, false], new[] { "None", "Genie", "Windows" }.Select(s => Policy("Custom", Enum.Parse(Style, s))));
+        Assert.Equal([false, true, false], new[] { MinimizeStyle.None, MinimizeStyle.Genie, MinimizeStyle.Windows }.Select(MinimizePolicy.Custom));
 
-        Assert.Equal("Windows", Apply(system, "Windows"));
-        Apply(system, "Windows");
+        Assert.Equal(MinimizeStyle.Windows, MinimizePolicy.Apply(system, MinimizeStyle.Windows));
+        MinimizePolicy.Apply(system, MinimizeStyle.Windows);
         Assert.Equal(["Save True", "Set False", "Set True", "Forget"], system.Calls);
-        Assert.True(system.Native);
+        Assert.True(system.NativeEnabled);
     }
 
     [Fact]
     public void EffectsOffOrANativeAnimationAlreadyOffChangeNothing()
     {
-        var off = Animations.Of(effects: false, native: true);
-        Assert.Equal("None", Apply(off, "Velvet"));
+        var off = new Animations(effects: false, native: true);
+        Assert.Equal(MinimizeStyle.None, MinimizePolicy.Apply(off, MinimizeStyle.Velvet));
         Assert.Empty(off.Calls);
 
-        var saved = Animations.Of(effects: false, native: false, original: true);
-        Policy("Restore", saved);
+        var saved = new Animations(effects: false, native: false, original: true);
+        MinimizePolicy.Restore(saved);
         Assert.Equal(["Forget"], saved.Calls);
 
-        var already = Animations.Of(effects: true, native: false);
-        Apply(already, "Drift");
-        Apply(already, "Windows");
+        var already = new Animations(effects: true, native: false);
+        MinimizePolicy.Apply(already, MinimizeStyle.Drift);
+        MinimizePolicy.Apply(already, MinimizeStyle.Windows);
         Assert.Equal(["Save False", "Forget"], already.Calls);
     }
 
