@@ -164,22 +164,25 @@ internal sealed class KeyHook : IDisposable
 
     /// <summary>
     /// Replays the held keys in their order, marked as ours so the hook lets them through. The
-    /// lock is kept meanwhile, so a key typed during the replay queues behind it.
+    /// replay runs outside the lock: keybd_event waits until the hook thread has seen each key,
+    /// and that thread's callback takes the same lock.
     /// </summary>
     internal static void ReleaseTyping()
     {
+        KeyInfo[] keys;
         lock (gate)
         {
             if (!holding) return;
             holding = false;
             holdLimit?.Change(Timeout.Infinite, Timeout.Infinite);
-            foreach (var key in held)
-                Native.keybd_event((byte)key.Vk, (byte)key.Scan,
-                    ((key.Flags & Up) != 0 ? Native.KEYEVENTF_KEYUP : 0) | ((key.Flags & Extended) != 0 ? KEYEVENTF_EXTENDEDKEY : 0),
-                    Native.Ours);
+            keys = [.. held];
             held.Clear();
             heldDowns.Clear();
         }
+        foreach (var key in keys)
+            Native.keybd_event((byte)key.Vk, (byte)key.Scan,
+                ((key.Flags & Up) != 0 ? Native.KEYEVENTF_KEYUP : 0) | ((key.Flags & Extended) != 0 ? KEYEVENTF_EXTENDEDKEY : 0),
+                Native.Ours);
     }
 
     /// <summary>Safe twice; keys still held are replayed first so none is lost.</summary>
