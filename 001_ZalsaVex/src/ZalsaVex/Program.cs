@@ -21,6 +21,10 @@ internal static class Program
             case []:
                 return Wizard(restore: false);
             case ["--uninstall"]:
+                // Started with no working directory, this copy has the installed setup's: the install
+                // folder its shortcut names. Windows cannot remove a process's current folder, so the
+                // restore, and the cleanup script that inherits it, work from the temporary folder.
+                Environment.CurrentDirectory = Path.GetTempPath();
                 // The setup that handed off may still be running from the folder being removed, so
                 // its exit is awaited, for 30 seconds at most.
                 if (int.TryParse(Environment.GetEnvironmentVariable("SELTABEX_PREVIOUS_UI"), out var previous))
