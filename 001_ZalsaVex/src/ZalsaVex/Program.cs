@@ -62,7 +62,8 @@ internal static class Program
     }
 
     /// <summary>
-    /// One window sized to the wizard's 1060×680 page and centred, run until it closes.
+    /// One window sized to the wizard's 1060×680 page and centred, run until it closes. It stays
+    /// within the work area, where Salon scales the page down to 0.85 and scrolls past that.
     /// </summary>
     private static int Wizard(bool restore)
     {
@@ -70,6 +71,7 @@ internal static class Program
         var window = new Window
         {
             Title = "Seltabex Bell Setup", SizeToContent = SizeToContent.WidthAndHeight,
+            MaxWidth = SystemParameters.WorkArea.Width, MaxHeight = SystemParameters.WorkArea.Height,
             WindowStartupLocation = WindowStartupLocation.CenterScreen, Background = Studio.Ink("170F1C"),
         };
         _ = new Salon(window, restore);
