@@ -5,6 +5,7 @@
  * speech frame unless muted, and the music loops while it is on. Nothing plays until Play or Music
  * is called, so Shoot can pose single frames through Preview.
  */
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -22,6 +23,11 @@ internal sealed class Portrait : Canvas
     /// </summary>
     private readonly double scale, left, top;
     private DispatcherTimer? clock;
+    /// <summary>
+    /// Time since the cue started. Frames are read from it, because a DispatcherTimer tick comes
+    /// late on Windows' 15.6 ms timer, and counting ticks would leave the lips behind the voice.
+    /// </summary>
+    private readonly Stopwatch since = new();
     private MediaPlayer? voice, music;
     private Cue? cue;
     private int frame;
@@ -44,6 +50,7 @@ internal sealed class Portrait : Canvas
     public void Play(Cue next, bool mute)
     {
         cue = next; muted = mute; frame = 0;
+        since.Restart();
         voice?.Stop();
         if (!muted)
         {
@@ -99,10 +106,13 @@ internal sealed class Portrait : Canvas
         Show(at);
     }
 
+    /// <summary>Shows the frame the clock has reached; frame is the first one not yet passed.</summary>
     private void Tick()
     {
-        if (!muted && frame == show.Speech(cue!)) voice?.Play();
-        Show(frame++);
+        var now = (int)(since.Elapsed.TotalSeconds * show.Fps);
+        if (!muted && frame <= show.Speech(cue!) && now >= show.Speech(cue!)) voice?.Play();
+        frame = now + 1;
+        Show(now);
     }
 
     private void Show(int at)
