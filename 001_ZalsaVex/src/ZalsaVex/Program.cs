@@ -21,6 +21,10 @@ internal static class Program
             case []:
                 return Wizard(restore: false);
             case ["--uninstall"]:
+                // Started with no working directory, this copy has the installed setup's: the install
+                // folder its shortcut names. Windows cannot remove a process's current folder, so the
+                // restore, and the cleanup script that inherits it, work from the temporary folder.
+                Environment.CurrentDirectory = Path.GetTempPath();
                 // The setup that handed off may still be running from the folder being removed, so
                 // its exit is awaited, for 30 seconds at most.
                 if (int.TryParse(Environment.GetEnvironmentVariable("SELTABEX_PREVIOUS_UI"), out var previous))
@@ -58,7 +62,8 @@ internal static class Program
     }
 
     /// <summary>
-    /// One window sized to the wizard's 1060×680 page and centred, run until it closes.
+    /// One window sized to the wizard's 1060×680 page and centred, run until it closes. It stays
+    /// within the work area, where Salon scales the page down to 0.85 and scrolls past that.
     /// </summary>
     private static int Wizard(bool restore)
     {
@@ -66,6 +71,7 @@ internal static class Program
         var window = new Window
         {
             Title = "Seltabex Bell Setup", SizeToContent = SizeToContent.WidthAndHeight,
+            MaxWidth = SystemParameters.WorkArea.Width, MaxHeight = SystemParameters.WorkArea.Height,
             WindowStartupLocation = WindowStartupLocation.CenterScreen, Background = Studio.Ink("170F1C"),
         };
         _ = new Salon(window, restore);
