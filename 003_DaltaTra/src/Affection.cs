@@ -126,7 +126,8 @@ internal sealed class Affection
         if (rank == before) return;
         app.RefreshStartGlow();
         if (app.Pet is not { IsVisible: true } pet) return;
-        pet.Play(PetRoutines.Cheers());
+        // A spoken line would replace the rank's line in her bubble, so she cheers without one.
+        pet.Play(PetRoutines.Cheers().Select(s => s with { Talk = null }));
         pet.Note(rank.Name + "! " + rank.Line, 8);
     }
 
