@@ -632,6 +632,9 @@ internal sealed class PetWindow : Window
         if (!OnStage) return;
         OnStage = false;
         Owner = null;
+        // The fullscreen window in front while she was on stage is the stage itself, still up as
+        // she leaves it; whatever is in front once it has gone is reported through OnFullscreen.
+        fullscreen = false;
         Resize();
         Rechecks();
     }
