@@ -108,7 +108,7 @@ public class AppBarWindow : Window
 
     readonly AppBarManager manager;
     readonly FullScreenHelper fullScreen;
-    readonly AppBarScreen screen;
+    AppBarScreen screen;
     readonly AppBarEdge edge;
     readonly AppBarMode mode;
     readonly double desiredHeight;
@@ -198,7 +198,8 @@ public class AppBarWindow : Window
             else if (msg == WM_WINDOWPOSCHANGED) AppBarManager.Message(AppBarManager.ABM_WINDOWPOSCHANGED, ref data);
             else if (msg == AppBarManager.CallbackMessage && (int)wParam == AppBarManager.ABN_POSCHANGED) Place();
         }
-        if (msg == WM_DISPLAYCHANGE) Dispatcher.BeginInvoke(Place);
+        // The screen's bounds are read again: they are those of the display mode that just ended.
+        if (msg == WM_DISPLAYCHANGE) Dispatcher.BeginInvoke(() => { screen = AppBarScreen.FromPrimaryScreen(); Place(); });
         return 0;
     }
 
