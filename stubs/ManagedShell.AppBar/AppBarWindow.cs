@@ -127,7 +127,9 @@ public class AppBarWindow : Window
         this.desiredHeight = desiredHeight;
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
-        Background = Brushes.Transparent;
+        // A layered window lets clicks through where it is wholly transparent: a bar keeps its
+        // reserved strip with an all but invisible fill, while a dock lets them through around its body.
+        Background = mode == AppBarMode.Normal ? new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)) : Brushes.Transparent;
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;
         Topmost = true;
