@@ -108,7 +108,7 @@ public class AppBarWindow : Window
 
     readonly AppBarManager manager;
     readonly FullScreenHelper fullScreen;
-    readonly AppBarScreen screen;
+    AppBarScreen screen;
     readonly AppBarEdge edge;
     readonly AppBarMode mode;
     readonly double desiredHeight;
@@ -127,7 +127,9 @@ public class AppBarWindow : Window
         this.desiredHeight = desiredHeight;
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
-        Background = Brushes.Transparent;
+        // A layered window lets clicks through where it is wholly transparent: a bar keeps its
+        // reserved strip with an all but invisible fill, while a dock lets them through around its body.
+        Background = mode == AppBarMode.Normal ? new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)) : Brushes.Transparent;
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;
         Topmost = true;
@@ -198,7 +200,8 @@ public class AppBarWindow : Window
             else if (msg == WM_WINDOWPOSCHANGED) AppBarManager.Message(AppBarManager.ABM_WINDOWPOSCHANGED, ref data);
             else if (msg == AppBarManager.CallbackMessage && (int)wParam == AppBarManager.ABN_POSCHANGED) Place();
         }
-        if (msg == WM_DISPLAYCHANGE) Dispatcher.BeginInvoke(Place);
+        // The screen's bounds are read again: they are those of the display mode that just ended.
+        if (msg == WM_DISPLAYCHANGE) Dispatcher.BeginInvoke(() => { screen = AppBarScreen.FromPrimaryScreen(); Place(); });
         return 0;
     }
 
