@@ -4,9 +4,8 @@
  * folder), a USB drive arriving, the battery running low, a new screenshot in the Screenshots
  * folder, the Recycle Bin being emptied, and an application crash in the Application event log.
  * Device and power broadcasts reach only top-level windows, so Attach hooks the pet's window for
- * them. Everything else arrives on worker threads; Raise posts it to the pet's dispatcher, where a
- * throttle lets through at most one event every few seconds and one of each kind a minute, and
- * nothing is raised before Attach or after Dispose.
+ * them. Everything else arrives on worker threads; Raise hands each event on as it is, raising
+ * Seen on the pet's dispatcher, and nothing is raised before Attach or after Dispose.
  */
 using System.Diagnostics;
 using System.IO;
@@ -31,7 +30,6 @@ internal sealed class DesktopEvents : IDisposable
     private readonly List<FileSystemWatcher> folders = new();
     private readonly EventLog? log;
     private readonly Timer recycle;
-    private readonly Dictionary<string, DateTime> last = new();
     private long binItems = -1;
     private bool batteryWarned, disposed;
     private HwndSource? source;
@@ -162,26 +160,11 @@ internal sealed class DesktopEvents : IDisposable
     /// </summary>
     internal static bool LowBattery(byte acLine, byte percent) => acLine == 0 && percent != 255 && percent <= LowPercent;
 
-    /// <summary>
-    /// At most one event every ThrottleGap, and one of each kind every KindGap. Records the event
-    /// when it lets it through.
-    /// </summary>
-    internal static bool Throttle(Dictionary<string, DateTime> last, string kind, DateTime now)
-    {
-        if (last.TryGetValue("", out var any) && now - any < ThrottleGap) return false;
-        if (last.TryGetValue(kind, out var same) && now - same < KindGap) return false;
-        last[""] = last[kind] = now;
-        return true;
-    }
-
-    internal static readonly TimeSpan ThrottleGap = TimeSpan.FromSeconds(8), KindGap = TimeSpan.FromMinutes(1);
-
     /// <summary>Posts the event to the pet's thread; before Attach and after Dispose it is dropped.</summary>
     private void Raise(string kind, string detail) =>
         dispatcher?.BeginInvoke(() =>
         {
-            if (disposed || !Throttle(last, kind, DateTime.UtcNow)) return;
-            Seen?.Invoke(kind, detail);
+            if (!disposed) Seen?.Invoke(kind, detail);
         });
 
     private static readonly Guid Downloads = new("374DE290-123F-4565-9164-39C4925E467B");

@@ -6,9 +6,12 @@
  * table's Fps plays PetStep scripts from Assets/pet/<clip>/NNN.png: a take started by Play, or,
  * between takes, her own idles, dances to the beat and chatter from PetRoutines. A click is a pat,
  * a drag and release a toss that falls back onto the bar under gravity, and the right-click menu
- * offers a drink, a tuck at the edge, the affection card and hiding. She steps away from fullscreen
- * apps, takes the stage for the shot trick, bows at the end, and speaks and shows subtitles
- * through PetVoice. PetPlayback holds the rules that touch no WPF type.
+ * offers a drink, a tuck at the edge, the affection card, the bar's music entry (worded afresh each
+ * time the menu opens, and only while the soundtrack is there) and hiding. She steps away from
+ * fullscreen apps, takes the stage for the shot trick, bows at the end, and speaks and shows
+ * subtitles through PetVoice; while she speaks, the lip picture for PetVoice.MouthLevel is laid over
+ * her frame where Assets/pet/mouth.json places it for that clip and frame. PetPlayback holds the
+ * rules that touch no WPF type.
  */
 using System.ComponentModel;
 using System.Diagnostics;
@@ -49,6 +52,10 @@ internal sealed class PetWindow : Window
     /// <summary>Idle clips from PetRoutines.Idles that the art holds.</summary>
     private readonly string[] idles = [];
     private readonly Image picture = new() { Stretch = Stretch.Uniform };
+    /// <summary>Her lips per clip from Assets/pet/mouth.json; a clip it does not name shows none.</summary>
+    private readonly Dictionary<string, PetPlayback.MouthPair> mouths;
+    private readonly Image lip = new() { Stretch = Stretch.Fill, Visibility = Visibility.Collapsed };
+    private readonly Dictionary<string, BitmapSource?> lipPictures = new();
     private readonly Rectangle tint;
     private readonly DispatcherTimer frames = new(DispatcherPriority.Render);
     private readonly DispatcherTimer chatter = new();
@@ -92,7 +99,8 @@ internal sealed class PetWindow : Window
     public PetWindow(App app)
     {
         this.app = app;
-        table = Load();
+        table = Load<Table>("pet.json");
+        mouths = Load<Dictionary<string, PetPlayback.MouthPair>>("mouth.json") ?? new();
         if (table is { Fps: > 0, Width: > 0, Height: > 0, Anims: not null })
             idles = PetRoutines.Idles.Where(table.Anims.ContainsKey).ToArray();
         Ready = idles.Length > 0;
@@ -110,7 +118,9 @@ internal sealed class PetWindow : Window
         Title = "Femme Seltabex";
         RenderOptions.SetBitmapScalingMode(picture, BitmapScalingMode.HighQuality);
         tint = TintLayer(picture);
-        Content = new Grid { Children = { picture, tint } };
+        // The lip is placed in the table's pixels on a canvas scaled to her frame as the picture is.
+        var lips = new Viewbox { Child = new Canvas { Width = table?.Width ?? 0, Height = table?.Height ?? 0, Children = { lip } } };
+        Content = new Grid { Children = { picture, lips, tint } };
         ContextMenu = Menu();
 
         SourceInitialized += (_, _) =>
@@ -161,13 +171,14 @@ internal sealed class PetWindow : Window
     /// <summary>The animation table, read the way the setup's Performance.Load reads it.</summary>
     private sealed record Table(int Fps, int Width, int Height, Dictionary<string, int> Anims);
 
-    private static Table? Load()
+    /// <summary>A table under Assets/pet, read the way the setup's Performance.Load reads it.</summary>
+    private static T? Load<T>(string name) where T : class
     {
-        var file = Path.Combine(Root, "pet.json");
+        var file = Path.Combine(Root, name);
         if (!File.Exists(file)) return null;
         try
         {
-            return JsonSerializer.Deserialize<Table>(File.ReadAllText(file),
+            return JsonSerializer.Deserialize<T>(File.ReadAllText(file),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
@@ -251,6 +262,7 @@ internal sealed class PetWindow : Window
             // A take's line cuts in; her own chatter waits for a line already in hand.
             Voice.Say(s.Talk, polite: !take);
         ShowFrame(s.Clip, frame);
+        ShowLip(s.Clip, frame);
         at++;
         var wanted = app.Affection.Tint;
         if (wanted != tinted) { Tint(tint, wanted); tinted = wanted; }
@@ -263,10 +275,29 @@ internal sealed class PetWindow : Window
         if (source != null) picture.Source = source;
     }
 
-    /// <summary>Assets/pet/&lt;clip&gt;/NNN.png, or null when the art is not there.</summary>
-    private static BitmapSource? Picture(string clip, int frame)
+    /// <summary>
+    /// While she speaks, the lip for this frame at her mouth level (PetPlayback.Overlay), from
+    /// Assets/pet/mouth/; shut, or in a clip without lips, none.
+    /// </summary>
+    private void ShowLip(string clip, int frame)
     {
-        var path = Path.Combine(Root, clip, $"{frame:000}.png");
+        var placed = PetPlayback.Overlay(mouths, clip, frame, Voice.MouthLevel);
+        lip.Visibility = placed == null ? Visibility.Collapsed : Visibility.Visible;
+        if (placed is not { } l) return;
+        if (!lipPictures.TryGetValue(l.Texture, out var source))
+            lipPictures[l.Texture] = source = Picture(Path.Combine(Root, "mouth", l.Texture));
+        lip.Source = source;
+        lip.Width = l.Width;
+        lip.Height = l.Height;
+        Canvas.SetLeft(lip, l.X);
+        Canvas.SetTop(lip, l.Y);
+    }
+
+    /// <summary>Assets/pet/&lt;clip&gt;/NNN.png, or null when the art is not there.</summary>
+    private static BitmapSource? Picture(string clip, int frame) => Picture(Path.Combine(Root, clip, $"{frame:000}.png"));
+
+    private static BitmapSource? Picture(string path)
+    {
         if (!File.Exists(path)) return null;
         var image = new BitmapImage();
         image.BeginInit();
@@ -651,6 +682,15 @@ internal sealed class PetWindow : Window
         add("Pour her a drink", Drink);
         add("Tuck her away", TuckAtEdge);
         add("Affection", () => app.Affection.Open());
+        // The bar's music entry: in --pet mode her menu is the only control the music has.
+        var music = new MenuItem();
+        music.Click += (_, _) => app.Music.Toggle(true);
+        menu.Items.Add(music);
+        menu.Opened += (_, _) =>
+        {
+            music.Visibility = app.Music.Available ? Visibility.Visible : Visibility.Collapsed;
+            music.Header = app.Music.Playing ? "Stop the music" : "Put on some music";
+        };
         add("Hide", () => app.SetPet(false));
         return menu;
     }
@@ -734,7 +774,8 @@ internal sealed class PetWindow : Window
 
 /// <summary>
 /// The pet's rules that need no window: the frame order of a step, who may interrupt whom, how
-/// often she chatters, how big she stands, what she says about the desktop, and how a toss flies.
+/// often she chatters, how big she stands, what she says about the desktop, where her lips go,
+/// and how a toss flies.
 /// </summary>
 internal static class PetPlayback
 {
@@ -801,6 +842,29 @@ internal static class PetPlayback
         "crash" => ("resulta", detail + " just crashed. Ouch."),
         _ => null,
     };
+
+    /// <summary>One clip's lips in Assets/pet/mouth.json, as the setup's MouthPair reads them.</summary>
+    internal sealed record MouthPair(MouthShape Small, MouthShape Large);
+
+    /// <summary>Lip pictures, the lip's left, width and height, and per frame its top (Y) and picture (V).</summary>
+    internal sealed record MouthShape(string[] Tex, double X, double W, double H, double[] Y, int[] V);
+
+    /// <summary>A lip picture under Assets/pet/mouth/ and where it lies on her frame, in the table's pixels.</summary>
+    internal readonly record struct Lip(string Texture, double X, double Y, double Width, double Height);
+
+    /// <summary>
+    /// The lip for a frame at a mouth level, as the setup's Performance.Overlay places it: none at
+    /// level 0 or for a clip without lips, the small shape at level 1 and the large above it. The
+    /// frame is clamped to the Y table, and frames past the end of V show lip picture 0.
+    /// </summary>
+    internal static Lip? Overlay(IReadOnlyDictionary<string, MouthPair> mouths, string clip, int frame, int level)
+    {
+        if (level == 0 || !mouths.TryGetValue(clip, out var m)) return null;
+        var shape = level == 1 ? m.Small : m.Large;
+        var f = Math.Clamp(frame, 0, shape.Y.Length - 1);
+        var v = f < shape.V.Length ? shape.V[f] : 0;
+        return new Lip(shape.Tex[Math.Clamp(v, 0, shape.Tex.Length - 1)], shape.X, shape.Y[f], shape.W, shape.H);
+    }
 
     /// <summary>Where a toss has her: position, speed, and whether she has come to rest.</summary>
     internal readonly record struct Fall(double X, double Y, double Vx, double Vy, bool Landed);

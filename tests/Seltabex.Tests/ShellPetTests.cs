@@ -150,6 +150,18 @@ public sealed class ShellPetTests : IDisposable
     }
 
     [Fact]
+    public void HerLipsFollowTheMouthLevelAndTheClipsFrameTable()
+    {
+        PetPlayback.MouthShape Shape(string tex, double h) => new([tex + "0", tex + "1"], 195, 30, h, [150, 152], [1]);
+        var mouths = new Dictionary<string, PetPlayback.MouthPair> { ["idle01"] = new(Shape("s", 8), Shape("l", 16)) };
+        Assert.Null(PetPlayback.Overlay(mouths, "idle01", 0, 0));
+        Assert.Null(PetPlayback.Overlay(mouths, "win", 0, 2));
+        Assert.Equal(new PetPlayback.Lip("s1", 195, 150, 30, 8), PetPlayback.Overlay(mouths, "idle01", 0, 1));
+        // Past the Y table the last top holds, and past V lip picture 0 shows.
+        Assert.Equal(new PetPlayback.Lip("l0", 195, 152, 30, 16), PetPlayback.Overlay(mouths, "idle01", 9, 2));
+    }
+
+    [Fact]
     public void EachKindOfDesktopEventHasAnAnswer()
     {
         foreach (var kind in new[] { "download", "usb", "battery", "screenshot", "recycle", "crash" })
@@ -180,20 +192,6 @@ public sealed class ShellPetTests : IDisposable
         Assert.False(DesktopEvents.LowBattery(0, 16));
         Assert.False(DesktopEvents.LowBattery(1, 5));
         Assert.False(DesktopEvents.LowBattery(0, 255));
-    }
-
-    [Fact]
-    public void TheThrottleLetsOneEventThroughEveryFewSecondsAndOneOfAKindAMinute()
-    {
-        var last = new Dictionary<string, DateTime>();
-        var t = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
-        Assert.True(DesktopEvents.Throttle(last, "usb", t));
-        Assert.False(DesktopEvents.Throttle(last, "battery", t.AddSeconds(5)));
-        // The refused one was not recorded, so it comes through once the gap has passed.
-        Assert.True(DesktopEvents.Throttle(last, "battery", t.AddSeconds(9)));
-        Assert.False(DesktopEvents.Throttle(last, "usb", t.AddSeconds(30)));
-        Assert.True(DesktopEvents.Throttle(last, "download", t.AddSeconds(30)));
-        Assert.True(DesktopEvents.Throttle(last, "usb", t.AddSeconds(60)));
     }
 
     // Ask her
