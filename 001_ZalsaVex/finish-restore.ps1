@@ -5,8 +5,6 @@ param([int]$SetupId)
 $ErrorActionPreference = 'SilentlyContinue'
 Wait-Process -Id $SetupId -Timeout 60
 $folder = $PSScriptRoot
-# A folder that is the current location cannot be removed, so work from its parent.
-Set-Location -LiteralPath (Split-Path -Parent $folder)
 $files = @(Get-Content -LiteralPath (Join-Path $folder 'copies.txt')) + 'copies.txt' + (Split-Path -Leaf $PSCommandPath)
 foreach ($relative in $files) {
     # Only files inside the copy are deleted, whatever the list says.

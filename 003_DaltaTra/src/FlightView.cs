@@ -1,7 +1,8 @@
 /*
  * Draws a window's flight between its frame and its taskbar button. FlightView paints one picture
- * at the frame and opacity WindowFlight.Sample gives for the style and moment; Genie paints it as
- * WindowFlight.Strips horizontal bands, each band its own slice of the picture at its own frame.
+ * at the frame and opacity WindowFlight.Sample gives for the style and moment, or in place at full
+ * opacity once a restore has ended; Genie paints it as WindowFlight.Strips horizontal bands, each
+ * band its own slice of the picture at its own frame.
  * Seek only stores the moment and asks for a repaint. FlightPreview is the settings page's small
  * sample: a drawn window over a strip with one button, replayed by Play as a minimize, a pause and
  * a restore.
@@ -46,7 +47,10 @@ sealed class FlightView : FrameworkElement
     {
         if (style != MinimizeStyle.Genie)
         {
-            var (frame, opacity) = WindowFlight.Sample(style, window, button, restoring, elapsed);
+            // At rest after a restore the picture sits in place at full opacity, which the Windows
+            // style's flight never reaches.
+            var (frame, opacity) = restoring && elapsed >= WindowFlight.DurationMs(style, true) ? (window, 1.0)
+                : WindowFlight.Sample(style, window, button, restoring, elapsed);
             if (opacity <= 0 || frame.Width <= 0 || frame.Height <= 0) return;
             dc.PushOpacity(opacity);
             dc.DrawImage(image, new Rect(frame.X, frame.Y, frame.Width, frame.Height));

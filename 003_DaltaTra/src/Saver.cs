@@ -1,7 +1,8 @@
 /*
  * The screensaver run of the shell: TryRun claims the saver's argument forms before anything else
  * starts, plays the opening video full screen on a black window, and ends the process when the
- * video ends or fails, on any key, on a click, or once the mouse moves. VideoPath is the file
+ * video ends or fails, on any key, on a click, or once the mouse moves. VideoPath is the copy the
+ * setup installs beside DaltaTra.exe (Assets\video\opening_en.mp4) when it exists, else the file
  * OpeningFetch downloads, so a clip fetched once plays every time after.
  */
 using System.IO;
@@ -14,7 +15,8 @@ namespace DaltaTra;
 
 static class Saver
 {
-    internal static string VideoPath => OpeningFetch.Target;
+    static readonly string Installed = Path.Combine(AppContext.BaseDirectory, "Assets", "video", "opening_en.mp4");
+    internal static string VideoPath => File.Exists(Installed) ? Installed : OpeningFetch.Target;
 
     /// <summary>
     /// Claims "--saver" (OpeningShow and the start menu's lock) and Windows' screensaver forms:

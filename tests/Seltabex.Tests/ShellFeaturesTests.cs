@@ -1,9 +1,10 @@
 /*
  * Runs the shell's non-WPF feature rules on Linux: the update feed check and the archive check on a
- * real file, the updater's wording and skip matching, the soundtrack's song endings, the AI hook
- * merges (install then remove gives back the user's text) with the pet's reading of agent events
- * and the hook pipe's name, and the reminders: the sentence grammar, the due instant across time
- * zone changes, and marking a reminder done in the desk's saved file.
+ * real file, the updater's wording and skip matching, the screensaver's choice of the installed
+ * video over the downloaded one, the soundtrack's song endings, the AI hook merges (install then
+ * remove gives back the user's text) with the pet's reading of agent events and the hook pipe's
+ * name, and the reminders: the sentence grammar, the due instant across time zone changes, and
+ * marking a reminder done in the desk's saved file.
  */
 using System.Reflection;
 using System.Reflection.Emit;
@@ -105,6 +106,19 @@ public sealed class ShellFeaturesTests : IDisposable
         Assert.False(UpdateNotice.Matches("2.1", version));
         Assert.False(UpdateNotice.Matches("2.1.1", version));
         Assert.False(UpdateNotice.Matches(null, version));
+    }
+
+    // Screensaver
+
+    [Fact]
+    public void TheSaverPlaysTheInstalledVideoOverTheDownloadedOne()
+    {
+        var installed = Path.Combine(AppContext.BaseDirectory, "Assets", "video", "opening_en.mp4");
+        Assert.Equal(OpeningFetch.Target, Saver.VideoPath);
+        Directory.CreateDirectory(Path.GetDirectoryName(installed)!);
+        File.WriteAllText(installed, "");
+        try { Assert.Equal(installed, Saver.VideoPath); }
+        finally { File.Delete(installed); }
     }
 
     // Soundtrack

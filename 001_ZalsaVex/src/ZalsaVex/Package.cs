@@ -254,8 +254,8 @@ internal sealed class Package {
         var authored = new[] { @"State\minimize-animation.txt", @"State\minimize-animation.txt.tmp",
             @"State\settings.json.tmp", @"State\clean-exit", @"State\taskbar-state.txt",
             @"State\shell.log", @"State\update.log" };
-        // Files the shell writes while running are added to the manifest entries, so they are
-        // removed too.
+        // Files the shell writes while running, and the update helper's update.log, are added to
+        // the manifest entries, so they are removed too.
         foreach (var file in authored.Concat(package.Value.Split('\n'))) {
             var destination = Path.GetFullPath(Path.Combine(root, file));
             // Any entry that resolves outside the root, such as ..\x, aborts the removal. Entries

@@ -24,8 +24,8 @@ internal sealed class Portrait : Canvas
     private readonly double scale, left, top;
     private DispatcherTimer? clock;
     /// <summary>
-    /// Time since the cue started. Frames are read from it, because a DispatcherTimer tick comes
-    /// late on Windows' 15.6 ms timer, and counting ticks would leave the lips behind the voice.
+    /// Time since the cue started. Frames are read from it so the lips keep pace with the voice,
+    /// which plays in real time while DispatcherTimer ticks come late on Windows' 15.6 ms timer.
     /// </summary>
     private readonly Stopwatch since = new();
     private MediaPlayer? voice, music;

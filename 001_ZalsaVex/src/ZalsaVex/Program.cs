@@ -35,7 +35,8 @@ internal static class Program
                 return code;
             case ["--widget"]:
                 return Widget();
-            // The rollback helper runs from a copy without Assets, so nothing here touches them.
+            // The update helper runs from the downloaded kit, whose Assets Update.Run reads through
+            // Package; the rollback helper runs from a copy without Assets and never touches them.
             case ["--update", var home, var pid] when int.TryParse(pid, out var id):
                 return Update.Run(home, id);
             case ["--rollback", var home, var pid] when int.TryParse(pid, out var id):

@@ -270,7 +270,7 @@ static class Update
         {
             return;
         }
-        // Only the Folder step targeting home changes. Its Value is a newline-separated list, and
+        // Only the Package step targeting home changes. Its Value is a newline-separated list, and
         // the new names are appended with case-insensitive duplicates removed, e.g. a\nb plus b
         // and c gives a\nb\nc.
         var steps = receipt.Steps.Select(s => s.Change.Kind == Kind.Package &&
@@ -290,7 +290,7 @@ static class Update
     {
         var journal = new Journal(Package.Paths.Journal);
         var receipt = journal.Load();
-        // Returns without changes unless the receipt is complete and records a Folder step for
+        // Returns without changes unless the receipt is complete and records a Package step for
         // this install folder.
         if (receipt == null || !receipt.Complete ||
             !receipt.Steps.Any(s => s.Change.Kind == Kind.Package &&
