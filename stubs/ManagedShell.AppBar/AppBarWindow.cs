@@ -1,12 +1,12 @@
 /*
  * Stand-in for ManagedShell's AppBarWindow and its app bar plumbing. An AppBarWindow is a
- * borderless, transparent, topmost window on one edge of a screen. In Normal mode it registers as
- * a Windows app bar through SHAppBarMessage, so the work area shrinks by its height, and it
- * re-places itself when Windows says the bars moved or the display changed. In AutoHide mode it
- * reserves nothing: AutoHideElement slides out of sight once the pointer has left and
- * ShouldAllowAutoHide agrees, and slides back when the pointer comes over the window or a caller
- * asks for a peek. While an app runs fullscreen the window stops being topmost. It closes only
- * once AllowClose is set.
+ * borderless, transparent, topmost window on the bottom edge of a screen, the only edge the shell
+ * sets. In Normal mode it registers as a Windows app bar through SHAppBarMessage, so the work area
+ * shrinks by its height, and it re-places itself when Windows says the bars moved or the display
+ * changed. In AutoHide mode it reserves nothing: AutoHideElement slides out of sight once the
+ * pointer has left and ShouldAllowAutoHide agrees, and slides back when the pointer comes over the
+ * window or a caller asks for a peek. While an app runs fullscreen on its monitor the window stops
+ * being topmost. It closes only once AllowClose is set.
  */
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -83,26 +83,21 @@ public sealed class AppBarManager
     {
         var data = Data(hwnd);
         data.uEdge = (uint)edge;
-        data.rc = Strip(edge, screen, size);
+        data.rc = Strip(screen, size);
         Message(ABM_QUERYPOS, ref data);
-        data.rc = Strip(edge, data.rc, size);
+        data.rc = Strip(data.rc, size);
         Message(ABM_SETPOS, ref data);
         return data.rc;
     }
 
-    /// <summary>The strip of the given thickness along one edge of the area.</summary>
-    internal static NativeMethods.Rect Strip(AppBarEdge edge, NativeMethods.Rect r, int size) => edge switch
-    {
-        AppBarEdge.Left => r with { Right = r.Left + size },
-        AppBarEdge.Top => r with { Bottom = r.Top + size },
-        AppBarEdge.Right => r with { Left = r.Right - size },
-        _ => r with { Top = r.Bottom - size },
-    };
+    /// <summary>The strip of the given thickness along the bottom edge of the area.</summary>
+    internal static NativeMethods.Rect Strip(NativeMethods.Rect r, int size) => r with { Top = r.Bottom - size };
 }
 
 public class AppBarWindow : Window
 {
     [DllImport("user32.dll")] static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
+    [DllImport("user32.dll")] static extern nint MonitorFromWindow(nint hwnd, uint flags);
 
     const int WM_ACTIVATE = 0x0006, WM_WINDOWPOSCHANGED = 0x0047, WM_DISPLAYCHANGE = 0x007E;
 
@@ -142,7 +137,7 @@ public class AppBarWindow : Window
         fullScreen.FullScreenApps.CollectionChanged += FullScreenChanged;
         hideTimer.Tick += (_, _) => TryHide();
         MouseEnter += (_, _) => Reveal();
-        MouseLeave += (_, _) => hideTimer.Start();
+        if (mode == AppBarMode.AutoHide) MouseLeave += (_, _) => hideTimer.Start();
     }
 
     /// <summary>The window's native handle, zero until it has one.</summary>
@@ -185,7 +180,7 @@ public class AppBarWindow : Window
         try
         {
             var size = (int)Math.Round(desiredHeight * VisualTreeHelper.GetDpi(this).DpiScaleY);
-            var rect = registered ? manager.Reserve(Handle, edge, screen.Bounds, size) : AppBarManager.Strip(edge, screen.Bounds, size);
+            var rect = registered ? manager.Reserve(Handle, edge, screen.Bounds, size) : AppBarManager.Strip(screen.Bounds, size);
             SetWindowPos(Handle, 0, rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top, 0x0014);	// SWP_NOZORDER | SWP_NOACTIVATE
         }
         finally { placing = false; }
@@ -205,8 +200,9 @@ public class AppBarWindow : Window
         return 0;
     }
 
+    /// <summary>Topmost unless a fullscreen window is on this window's own monitor; one on another monitor leaves it up.</summary>
     void FullScreenChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs? e) =>
-        Topmost = fullScreen.FullScreenApps.Count == 0;
+        Topmost = !fullScreen.FullScreenApps.Any(a => MonitorFromWindow(a.Handle, 2) == MonitorFromWindow(Handle, 2));	// MONITOR_DEFAULTTONEAREST
 
     void TryHide()
     {
@@ -225,13 +221,8 @@ public class AppBarWindow : Window
         if (AutoHideElement is not { } element || away == hiddenAway) return;
         hiddenAway = away;
         if (element.RenderTransform is not TranslateTransform shift) element.RenderTransform = shift = new TranslateTransform();
-        var distance = edge switch
-        {
-            AppBarEdge.Top or AppBarEdge.Left => -1,
-            _ => 1,
-        } * (edge is AppBarEdge.Left or AppBarEdge.Right ? element.ActualWidth : element.ActualHeight);
-        shift.BeginAnimation(edge is AppBarEdge.Left or AppBarEdge.Right ? TranslateTransform.XProperty : TranslateTransform.YProperty,
-            new DoubleAnimation(away ? distance : 0, TimeSpan.FromMilliseconds(away ? 220 : 160)) { EasingFunction = new QuadraticEase() });
+        shift.BeginAnimation(TranslateTransform.YProperty,
+            new DoubleAnimation(away ? element.ActualHeight : 0, TimeSpan.FromMilliseconds(away ? 220 : 160)) { EasingFunction = new QuadraticEase() });
     }
 
     protected override void OnClosing(CancelEventArgs e)

@@ -1,6 +1,6 @@
 /*
- * Stand-in for ManagedShell's Common.Enums: the icon size the task service fetches window icons at,
- * and the system taskbar's app bar state as SHAppBarMessage(ABM_GETSTATE) reports it.
+ * Stand-in for ManagedShell's Common.Enums: the icon size a shell asks the task service for, and
+ * the system taskbar's app bar state as SHAppBarMessage(ABM_GETSTATE) reports it.
  */
 namespace ManagedShell.Common.Enums;
 

@@ -14,6 +14,7 @@ public sealed class ShellConfig
 {
     public bool EnableTasksService { get; set; }
     public bool AutoStartTasksService { get; set; }
+    /// <summary>The shell asks for ExtraLarge; the task service reads each window's big icon whatever is set.</summary>
     public IconSize TaskIconSize { get; set; } = IconSize.Large;
     public bool EnableTrayService { get; set; }
     public bool AutoStartTrayService { get; set; }
@@ -31,7 +32,7 @@ public sealed class ShellManager : IDisposable
 
     public ShellManager(ShellConfig config)
     {
-        Tasks = new Tasks(config.TaskIconSize);
+        Tasks = new Tasks();
         if (config.EnableTasksService && config.AutoStartTasksService) Tasks.Initialize();
         if (config.EnableTrayService) NotificationArea = new NotificationArea(config.PinnedNotifyIcons);
     }
@@ -43,10 +44,9 @@ public sealed class ShellManager : IDisposable
     /// <summary>Null when the configuration leaves the tray service off.</summary>
     public NotificationArea? NotificationArea { get; }
 
-    /// <summary>Stops the services; a Windows taskbar still hidden is shown again.</summary>
+    /// <summary>Stops the services; the caller shows a Windows taskbar it hid again itself.</summary>
     public void Dispose()
     {
-        if (ExplorerHelper.HideExplorerTaskbar) ExplorerHelper.HideExplorerTaskbar = false;
         Tasks.Dispose();
         FullScreenHelper.Dispose();
     }

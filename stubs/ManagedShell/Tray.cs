@@ -38,11 +38,7 @@ public sealed class NotificationArea
     public ObservableCollection<NotifyIcon> UnpinnedIcons { get; } = new();
 
     /// <summary>Identifiers (GUID, else executable path) of the pinned icons, in order.</summary>
-    public string[]? PinnedNotifyIcons
-    {
-        get => pinned;
-        set { pinned = value ?? []; Sort(); }
-    }
+    public string[]? PinnedNotifyIcons => pinned;
 
     internal int IndexOf(NotifyIcon icon) => Array.FindIndex(pinned, id => id.Equals(icon.Identifier, StringComparison.OrdinalIgnoreCase));
 
