@@ -1,13 +1,16 @@
 /*
  * Lays out the download with the README's kit command and checks that the launcher sits beside the
  * setup folder and that the setup's Package, loaded from the kit itself, accepts that folder for
- * every choice. Package reads its kit from the program's base directory, so this test points the
- * base directory at the kit's setup folder and runs alone.
+ * every choice and takes the shell and the sounds only when chosen; and runs the setup's --update
+ * job on an installed home. Package reads its kit from the program's base directory, so these
+ * tests point the base directory at a setup folder and run alone.
  */
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Text.Json;
 using Xunit;
+using ZalsaVex;
 
 namespace Seltabex.Tests;
 
@@ -53,7 +56,11 @@ public sealed class KitTests
                 try
                 {
                     var plan = (Array)package.GetProperty("Plan")!.GetValue(Activator.CreateInstance(package, choice, locations))!;
-                    Assert.NotEmpty(plan.Cast<object>());
+                    // The package step comes first; its manifest holds the shell only with a layout
+                    // and the sound scheme only with Sounds.
+                    var manifest = (string)choices.Assembly.GetType("ZalsaVex.Change", true)!.GetProperty("Value")!.GetValue(plan.GetValue(0))!;
+                    Assert.Equal(layout != "off", manifest.Split('\n').Contains("DaltaTra.exe"));
+                    Assert.Equal((flags & 2) != 0, manifest.Contains(Path.Combine("Assets", "sounds")));
                 }
                 catch (TargetInvocationException e)
                 {
@@ -66,5 +73,38 @@ public sealed class KitTests
             AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", original);
             Directory.Delete(kit, true);
         }
+    }
+
+    [Fact]
+    public void TheUpdateReplacesOnlyChangedFilesAndKeepsTheReplacedOnesForRollback()
+    {
+        // Studio keeps the asset folder it first resolves: the tests' own. The setup's files and
+        // the asset folders Package names by path are laid out here; the assets it takes through
+        // Studio lie outside this setup folder, so the update leaves them out.
+        _ = Studio.Library;
+        var setup = Directory.CreateTempSubdirectory("setup").FullName + Path.DirectorySeparatorChar;
+        foreach (var file in new[] { "ZalsaVex.exe", "ZalsaVex.dll", "ZalsaVex.deps.json", "ZalsaVex.runtimeconfig.json",
+                     "Microsoft.Windows.SDK.NET.dll", "WinRT.Runtime.dll", "finish-restore.ps1" })
+            File.WriteAllText(Path.Combine(setup, file), file);
+        Directory.CreateSymbolicLink(Path.Combine(setup, "Assets"), Studio.Asset(""));
+        var home = Path.Combine(Directory.CreateTempSubdirectory("home").FullName, "SeltabexMidnight");
+
+        var original = AppContext.GetData("APP_CONTEXT_BASE_DIRECTORY");
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", setup);
+        try
+        {
+            new Package(new Choices("off", false, "off", Widget: true, Terminal: false), Package.Paths).Install(home);
+            File.WriteAllText(Path.Combine(setup, "ZalsaVex.dll"), "new");
+            // Pid 0 leaves out waiting for the shell and the Windows-only end, starting it again;
+            // no receipt lies in this user's local data, so extending it is left out too.
+            Assert.Equal(0, Program.Main(["--update", home, "0"]));
+        }
+        finally
+        {
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", original);
+        }
+        Assert.Equal("new", File.ReadAllText(Path.Combine(home, "ZalsaVex.dll")));
+        Assert.Equal("ZalsaVex.dll", File.ReadAllText(Path.Combine(home, "Rollback", "ZalsaVex.dll")));
+        Assert.Equal(["ZalsaVex.dll"], File.ReadAllLines(Path.Combine(home, "Rollback", "replaced.txt")));
     }
 }

@@ -165,7 +165,7 @@ public sealed class SetupTests
         Assert.True(File.Exists(kit.Paths.PwshProfile));
 
         var transaction = new Transaction(desktop, kit.Journal);
-        Assert.Throws<IOException>(() => transaction.Install(Terminal, kit.Plan));
+        Assert.Equal("Restore the previous installation first.", Assert.Throws<IOException>(() => transaction.Install(Terminal, kit.Plan)).Message);
         transaction.Uninstall();
         Assert.Null(kit.Journal.Load());
         Assert.Equal(before, Snapshot(kit.Root));
@@ -323,11 +323,18 @@ public sealed class SetupTests
     public void TheKitsAssetsHoldEveryFileTheSetupNames()
     {
         var show = Performance.Load(Studio.Asset);
-        Assert.All(show.Assets(), path => Assert.True(File.Exists(Studio.Asset(path)), path));
+        var named = show.Assets().ToHashSet();
+        Assert.All(named, path => Assert.True(File.Exists(Studio.Asset(path)), path));
         foreach (var cue in Enum.GetValues<Scene>().Select(Cue.For))
         {
             Assert.NotEmpty(show.Lines[cue.Key].En);
-            for (var frame = 0; frame < 120; frame++) show.Overlay(show.At(cue, frame, true), show.Lines[cue.Key].Level(frame));
+            // Each picture and lip a scene shows is among the files the setup names.
+            for (var frame = 0; frame < 120; frame++)
+            {
+                var pose = show.At(cue, frame, true);
+                Assert.Contains(pose.Path, named);
+                if (show.Overlay(pose, show.Lines[cue.Key].Level(frame)) is { } lip) Assert.Contains("pet/mouth/" + lip.Texture, named);
+            }
         }
         Assert.All(Recipe.Papers, paper => Assert.True(File.Exists(Studio.Asset($"prints/{paper}.png"))));
         Assert.All(Recipe.Sounds.Values, wav => Assert.True(File.Exists(Studio.Asset($"sounds/{wav}.wav")), wav));

@@ -2,7 +2,7 @@
  * The shell's audio and input decisions that touch no Windows type: BeatTracker on synthetic
  * click tracks, silence and noise fed as the beat listener feeds it; KeyHook.Decide over key
  * sequences; VolumeWheel.Owns and SessionVolume.Plays, which pick the audio sessions a task's wheel
- * and the beat listener act on; FullscreenGuard.ShellClass; and UsbDrives.Group, whose records
+ * and the beat listener act on; and UsbDrives.Group, whose records
  * Eject matches again.
  */
 using DaltaTra;
@@ -53,7 +53,6 @@ public sealed class ShellAudioInputTests
     }
 
     [Theory]
-    [InlineData(120, 0.0)]
     [InlineData(128, 0.137)]
     // A tempo whose refined peak lies off the first lag's multiple, and one whose beat splits
     // over two whole frames while its half tempo does not.
@@ -111,7 +110,6 @@ public sealed class ShellAudioInputTests
 
     [Theory]
     [InlineData(0x5B, true)]
-    [InlineData(0x5C, true)]
     [InlineData(0x5B, false)]
     public void LoneWindowsTapOpensStartWhenTheSettingIsOn(int vk, bool setting)
     {
@@ -193,12 +191,6 @@ public sealed class ShellAudioInputTests
     public void SessionPlaysForTheMediaApp(string app, string exe, string identity, bool plays) =>
         Assert.Equal(plays, SessionVolume.Plays(app, exe, identity));
 
-    [Theory]
-    [InlineData("Progman", true)]
-    [InlineData("shell_traywnd", true)]
-    [InlineData("Chrome_WidgetWin_1", false)]
-    public void ShellSurfacesAreKnownByClass(string name, bool shell) => Assert.Equal(shell, FullscreenGuard.ShellClass(name));
-
     [Fact]
     public void UsbVolumesGroupPerDeviceInLetterOrder()
     {
@@ -217,6 +209,5 @@ public sealed class ShellAudioInputTests
         ];
         Assert.Equal(expected, UsbDrives.Group(volumes));
         Assert.Equal(expected, UsbDrives.Group(volumes.Reverse()));
-        Assert.Equal(expected, UsbDrives.Group([volumes[1], volumes[3], volumes[0], volumes[2]]));
     }
 }

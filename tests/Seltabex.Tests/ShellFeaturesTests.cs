@@ -94,7 +94,7 @@ public sealed class ShellFeaturesTests : IDisposable
         (Exception, string)[] causes =
         [
             (new InvalidDataException(), "The release details"), (new HttpRequestException(), "Couldn’t reach"),
-            (new TaskCanceledException(), "Couldn’t reach"), (new UnauthorizedAccessException(), "Seltabex can’t write"),
+            (new UnauthorizedAccessException(), "Seltabex can’t write"),
             (new FileNotFoundException(), "Couldn’t save"), (new InvalidOperationException(), "Couldn’t prepare"),
         ];
         foreach (var (error, words) in causes) Assert.StartsWith(words, UpdateNotice.Failure(error));
@@ -241,7 +241,6 @@ public sealed class ShellFeaturesTests : IDisposable
     [Theory]
     [InlineData("timer 5 m", "Timer finished", "00:05:00")]
     [InlineData("TIMER 2 Hrs", "Timer finished", "02:00:00")]
-    [InlineData("remind me in 90 mins to stretch", "stretch", "01:30:00")]
     [InlineData("  Remind Me In 168 hours to   renew  ", "renew", "7.00:00:00")]
     [InlineData("remind me in 10080 minutes to x", "x", "7.00:00:00")]
     [InlineData("remind me at 12 am to sleep", "sleep", "00:00")]

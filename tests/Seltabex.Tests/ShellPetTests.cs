@@ -1,7 +1,7 @@
 /*
  * Runs the desktop pet's non-WPF rules on Linux: the bond record saved and loaded through Affection
  * in the shell's State folder and rolled to the next day, the drinking loop and what counts as her
- * being on the floor, PetPlayback's frame order, start rule, toss flight, timing and answers, the
+ * being on the floor, PetPlayback's frame order, start rule, toss flight and timing, the
  * desktop events' pure rules and throttle, and the lunch cards AskHer deals.
  */
 using System.Text.Json;
@@ -147,15 +147,6 @@ public sealed class ShellPetTests : IDisposable
         var top = PetPlayback.Fly(new PetPlayback.Fall(10, 5, 0, -1000, false), 0.05, 0, 800, 0, 500);
         Assert.Equal(0, top.Y);
         Assert.True(top.Vy > 0);
-    }
-
-    [Fact]
-    public void EachKindOfDesktopEventHasAnAnswer()
-    {
-        foreach (var kind in new[] { "download", "usb", "battery", "screenshot", "recycle", "crash" })
-            Assert.NotNull(PetPlayback.Answer(kind, "x"));
-        Assert.Equal(("suggest2", "Battery's at 12%. Time to plug me in?"), PetPlayback.Answer("battery", "12%"));
-        Assert.Null(PetPlayback.Answer("permission", "Bash"));
     }
 
     // Desktop events

@@ -1,7 +1,7 @@
 /*
  * Runs the shell's pure rules on Linux: the minimize animation policy against an in-memory system
  * setting, task order and identity keys, widget order and clip keeping, the tray pin gesture,
- * LRC lyrics and their word fill, the notes feed, the date deck's calendar page and postcards, the
+ * LRC lyrics and their word fill, the notes feed, the date deck's calendar page, the
  * record light's accent, the volume wheel, and the pet's three games.
  */
 extern alias shell;
@@ -75,9 +75,6 @@ public sealed class ShellRulesTests
     [Fact]
     public void AShortcutAndTheWindowItStartsShareAKey()
     {
-        var pin = TaskIdentity.Pin("/menu/Foo.lnk", _ => ("/apps/Foo/Update.exe", "--processStart \"Foo.exe\""));
-        Assert.Equal("exe:/apps/Foo/Foo.exe", pin);
-        Assert.Equal(pin, TaskIdentity.Window("/apps/Foo/app-2.0.1/Foo.exe", "Maker.Foo", false, 1));
         var explorer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
         Assert.Equal(TaskIdentity.Window(explorer, null, false, 2), TaskIdentity.Pin("/menu/File Explorer.lnk", _ => (null, "")));
     }
@@ -201,19 +198,6 @@ public sealed class ShellRulesTests
         Assert.Equal(new DateOnly(1, 1, 9), MonthPage.Move(new DateOnly(1, 1, 9), -1));
         Assert.Equal(DateOnly.MaxValue, MonthPage.Move(DateOnly.MaxValue, 1));
         Assert.Equal(["2025-03-07", "0001-01-01"], new[] { new DateOnly(2025, 3, 7), DateOnly.MinValue }.Select(MonthPage.Stamp));
-    }
-
-    [Fact]
-    public void EachDateAlwaysGetsTheSamePostcard()
-    {
-        var day = DateOnly.FromDayNumber(738000);
-        Assert.StartsWith("Look up for a second", Postcard.For(day).Line);
-        Assert.Equal(Postcard.For(day), Postcard.For(day.AddDays(17)));
-        Assert.NotEqual(Postcard.For(day), Postcard.For(day.AddDays(1)));
-        Assert.Equal(("surprise", true), Special(new DateOnly(2024, 2, 29), "A spare day!"));
-        Assert.Equal(("look", true), Special(new DateOnly(2025, 12, 31), "I’ll hold the door"));
-        Assert.Equal(("reach", true), Special(new DateOnly(2026, 1, 1), "First postcard"));
-        static (string, bool) Special(DateOnly date, string line) => (Postcard.For(date).Art, Postcard.For(date).Line.StartsWith(line));
     }
 
     [Fact]

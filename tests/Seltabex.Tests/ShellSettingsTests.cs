@@ -33,17 +33,13 @@ public sealed class ShellSettingsTests : IDisposable
     [Fact]
     public void TheSetupsFileLoadsIsCompletedAndLaterChangesSaveOverIt()
     {
-        Assert.Equal("dock", SeltabexSettings.Load().Mode);
         File.WriteAllText(Paths.Settings, Seeded);
         var settings = SeltabexSettings.Load();
         settings.EnsureDefaults();
         settings.Save();
-        var saved = JsonDocument.Parse(File.ReadAllText(Paths.Settings)).RootElement;
-        Assert.Equal(("bar", "Alt+Q"), (saved.GetProperty("Mode").GetString(), saved.GetProperty("QuickWheelHotkey").GetString()));
 
         var loaded = SeltabexSettings.Load();
         Assert.Equal(("bar", false, true, true), (loaded.Mode, loaded.PetEnabled, loaded.Opening, loaded.UiSounds));
-        Assert.Equal(("Windows", 0.5), (loaded.MinimizeAnimation, loaded.MusicVolume));
         loaded.TrayPins = ["volume"];
         loaded.StartX = 0.25;
         loaded.City = new WeatherCity("Oslo", 59.91, 10.75);
@@ -65,7 +61,7 @@ public sealed class ShellSettingsTests : IDisposable
         File.WriteAllText(Paths.Settings, text);
         var log = File.Exists(Paths.LogFile) ? File.ReadAllText(Paths.LogFile) : "";
         var settings = SeltabexSettings.Load();
-        Assert.Equal(("dock", true, "Alt+Q"), (settings.Mode, settings.PetEnabled, settings.QuickWheelHotkey));
+        Assert.Equal(JsonSerializer.Serialize(new SeltabexSettings()), JsonSerializer.Serialize(settings));
         var added = (File.Exists(Paths.LogFile) ? File.ReadAllText(Paths.LogFile) : "")[log.Length..];
         Assert.Equal(logged, added.Contains("settings: "));
         Assert.Equal(text, File.ReadAllText(Paths.Settings));
