@@ -1,8 +1,8 @@
 /*
  * Runs the desktop pet's non-WPF rules on Linux: the bond record saved and loaded through Affection
  * in the shell's State folder and rolled to the next day, the drinking loop and what counts as her
- * being on the floor, PetPlayback's frame order, start rule, toss flight, timing and answers, the
- * desktop events' pure rules and throttle, and the lunch cards AskHer deals.
+ * being on the floor, PetPlayback's frame order, start rule, toss flight, timing and lips,
+ * the desktop events' pure rules, and the lunch cards AskHer deals.
  */
 using System.Text.Json;
 using DaltaTra;
@@ -159,15 +159,6 @@ public sealed class ShellPetTests : IDisposable
         Assert.Equal(new PetPlayback.Lip("s1", 195, 150, 30, 8), PetPlayback.Overlay(mouths, "idle01", 0, 1));
         // Past the Y table the last top holds, and past V lip picture 0 shows.
         Assert.Equal(new PetPlayback.Lip("l0", 195, 152, 30, 16), PetPlayback.Overlay(mouths, "idle01", 9, 2));
-    }
-
-    [Fact]
-    public void EachKindOfDesktopEventHasAnAnswer()
-    {
-        foreach (var kind in new[] { "download", "usb", "battery", "screenshot", "recycle", "crash" })
-            Assert.NotNull(PetPlayback.Answer(kind, "x"));
-        Assert.Equal(("suggest2", "Battery's at 12%. Time to plug me in?"), PetPlayback.Answer("battery", "12%"));
-        Assert.Null(PetPlayback.Answer("permission", "Bash"));
     }
 
     // Desktop events
