@@ -8,7 +8,6 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Loader;
-using System.Text.Json;
 using Xunit;
 using ZalsaVex;
 
