@@ -6,6 +6,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 // The download is: [Install Seltabex Bell.exe] + ["Seltabex Bell setup files"/ZalsaVex.exe].
@@ -44,10 +45,11 @@ static class Install
         psi.UseShellExecute = false;
         // Relative paths used by setup resolve against its own folder.
         psi.WorkingDirectory = Path.GetDirectoryName(setup);
-        // Each argument is wrapped in quotes with inner quotes escaped, so say "hi becomes "say
-        // \"hi", and an empty argument survives as "".
+        // Each argument is wrapped in quotes with inner quotes escaped and the backslashes before a
+        // quote doubled, so say "hi becomes "say \"hi", C:\dir\ becomes "C:\dir\\", and an empty
+        // argument survives as "".
         psi.Arguments = string.Join(" ", Array.ConvertAll(args,
-            a => "\"" + a.Replace("\"", "\\\"") + "\""));
+            a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
 
         try
         {

@@ -26,7 +26,7 @@ public sealed class LauncherTests
         File.WriteAllText(setup, "#!/bin/sh\npwd > cwd.txt\nprintf '%s\\0' \"$@\" > args.tmp\nmv args.tmp args.txt\n");
         File.SetUnixFileMode(setup, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-        string[] args = { "--mode", "say \"hi", "", "two words" };
+        string[] args = { "--mode", "say \"hi", "", "two words", @"C:\setup files\" };
         var psi = new ProcessStartInfo("mono") { WorkingDirectory = root, UseShellExecute = false };
         psi.ArgumentList.Add(Path.Combine(root, "Install Seltabex Bell.exe"));
         foreach (var a in args) psi.ArgumentList.Add(a);
