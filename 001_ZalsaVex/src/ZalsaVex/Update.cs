@@ -145,10 +145,11 @@ static class Update
 
     /// <summary>
     /// Puts back the files the update displaced and deletes the ones it added, so a failed or undone
-    /// update leaves the previous version in place.
+    /// update leaves the previous version in place. Returns whether every entry went back.
     /// </summary>
-    public static void Restore(string home, List<string>? replaced = null)
+    public static bool Restore(string home, List<string>? replaced = null)
     {
+        var whole = true;
         var rollback = Path.Combine(home, "Rollback");
         // After a failed update the caller's list is used. From Rollback the list comes from
         // replaced.txt, and when that file is absent nothing is restored.
@@ -181,24 +182,25 @@ static class Update
                     File.Copy(keep, to, overwrite: true);
                 }
             }
-            catch { }
+            catch { whole = false; }
         }
+        return whole;
     }
 
     /// <summary>
     /// Undoes the last update by putting back every file it replaced, in the same wait-then-act
-    /// shape as Update, then removes the backup and relaunches the Shell.
+    /// shape as Update, then removes the backup once all of it is back and relaunches the Shell.
     /// </summary>
     public static int Rollback(string home, int pid)
     {
         home = Path.GetFullPath(home);
         WaitForShell(home, pid);
-        Restore(home);
+        var restored = Restore(home);
         try
         {
-            // The backup is removed after restoring, so a later rollback finds no replaced.txt and
-            // changes nothing.
-            Directory.Delete(Path.Combine(home, "Rollback"), recursive: true);
+            // The backup is removed once every file is back, so a later rollback finds no
+            // replaced.txt and changes nothing; a file that stayed locked keeps it for another try.
+            if (restored) Directory.Delete(Path.Combine(home, "Rollback"), recursive: true);
         }
         catch { }
         if (pid > 0)

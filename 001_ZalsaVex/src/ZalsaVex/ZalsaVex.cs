@@ -99,12 +99,13 @@ internal static class Design
                 b.IsMouseOver ? "FF91B6" : "FF6098" :
                 b.IsMouseOver ? "512A43" : "362034");
         }
-        // The template binds the Border's background and brush to the button's own properties, so
-        // the brushes Paint assigns appear on screen without a new template.
+        // The template binds the Border's background, brush and thickness to the button's own
+        // properties, so what Paint assigns appears on screen without a new template.
         var template = new ControlTemplate(typeof(Button));
         var chrome = new FrameworkElementFactory(typeof(Border));
         chrome.SetValue(Border.CornerRadiusProperty, new CornerRadius(7));
-        chrome.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+        chrome.SetBinding(Border.BorderThicknessProperty, new System.Windows.Data.Binding("BorderThickness")
+            { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
         chrome.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background")
             { RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent });
         chrome.SetBinding(Border.BorderBrushProperty, new System.Windows.Data.Binding("BorderBrush")
@@ -223,7 +224,7 @@ internal static class Design
 internal sealed class NightWatch : Window
 {
     /// <summary>
-    /// Drives the once-a-minute redraw; it starts on Loaded and stops on Closed.
+    /// Drives the redraw on each minute boundary; it starts on Loaded and stops on Closed.
     /// </summary>
     private readonly DispatcherTimer minute = new() { Interval = TimeSpan.FromMinutes(1) };
     /// <summary>
@@ -266,8 +267,11 @@ internal sealed class NightWatch : Window
         MouseLeftButtonDown += (_, _) => DragMove();
         MouseRightButtonUp += (_, _) => Close();
         ToolTip = "Drag to move    /    Right-click to close";
-        Loaded += (_, _) => { Update(); minute.Start(); };
-        minute.Tick += (_, _) => Update();
+        // Each start and tick sets the next tick for the coming minute boundary, so the clock turns
+        // with the real one.
+        void Next() => minute.Interval = TimeSpan.FromSeconds(60 - DateTime.Now.TimeOfDay.TotalSeconds % 60);
+        Loaded += (_, _) => { Update(); Next(); minute.Start(); };
+        minute.Tick += (_, _) => { Next(); Update(); };
         Closed += (_, _) => minute.Stop();
     }
 
