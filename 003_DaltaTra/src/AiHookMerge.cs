@@ -148,10 +148,11 @@ internal static class AiHookMerge {
          original[start] != '[')
          throw new FormatException("Codex notify must be a root-level array.");
       var wrap = wrapped.Match(original.Substring(start + 1));
-      // Install changes nothing when the prefix is already there. Otherwise the prefix goes right
-      // after "[", ahead of the user's elements.
-      if (install) return wrap.Success ? original
-         : original.Insert(start + 1, arguments);
+      // Install changes nothing when the prefix is already there with this path. A prefix naming
+      // an older path is replaced; otherwise the prefix goes right after "[", ahead of the user's
+      // elements. A failed match has length 0, so it removes nothing.
+      if (install) return wrap.Value == arguments ? original
+         : original.Remove(start + 1, wrap.Length).Insert(start + 1, arguments);
       if (!wrap.Success) return original;
       // Its added line comment goes with it; any scalar tail after it stays.
       var end = start + 1 + wrap.Length;

@@ -726,15 +726,24 @@ public partial class App : Application
 			pet.Show();
 			//  She ducks away while a game or video owns the screen
 			if (shell.FullScreenHelper.FullScreenApps is System.Collections.Specialized.INotifyCollectionChanged fs)
-				fs.CollectionChanged += (_, _) => pet?.OnFullscreen(shell.FullScreenHelper.FullScreenApps.Count > 0);
+				fs.CollectionChanged += PetFullscreenChanged;
 		}
-		else if (!on && pet != null) { pet.Close(); pet = null; }
+		else if (!on && pet != null)
+		{
+			// The handler goes with the pet, so turning her on again does not add a second one.
+			if (shell.FullScreenHelper.FullScreenApps is System.Collections.Specialized.INotifyCollectionChanged fs) fs.CollectionChanged -= PetFullscreenChanged;
+			pet.Close();
+			pet = null;
+		}
 		// Listener and event hooks are re-evaluated on both paths because each depends on whether
 		// a pet now exists.
 		UpdateListener();
 		UpdateEvents();
 		bar?.ApplyAppearance();		//start-menu glow may need to turn on with the pet
 	}
+
+	void PetFullscreenChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+		=> pet?.OnFullscreen(shell.FullScreenHelper.FullScreenApps.Count > 0);
 
 	void FullscreenChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs? e)
 	{

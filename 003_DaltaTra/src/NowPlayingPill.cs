@@ -44,7 +44,7 @@ internal sealed class NowPlayingPill : Border
     private readonly StackPanel controls;
     /// <summary>
     /// Both sources are null until Loaded and again after Unloaded, which is why the button actions
-    /// reach them through ?.
+    /// reach them through ? and Refresh returns early without them.
     /// </summary>
     private NowPlaying? media;
     private MusicBox? music;
@@ -122,7 +122,7 @@ internal sealed class NowPlayingPill : Border
         // sweeps word by word and a stepping fill is exactly what a karaoke overlay must not do.
         lyricTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(60) };
         // Each tick redraws from the current position estimate; ShowLyricLine starts and stops
-        // this timer.
+        // this timer, and Unloaded stops it too.
         lyricTimer.Tick += (_, _) => DrawLyric();
 
         MouseEnter += (_, _) =>
@@ -197,6 +197,7 @@ internal sealed class NowPlayingPill : Border
         {
             // Loaded can fire more than once; the non-null media check stops the handlers being
             // subscribed twice, and Unloaded nulls the sources so a later Loaded subscribes again.
+            // Its Refresh restarts the lyrics lookup and timer that Unloaded stopped.
             if (Application.Current is not App app || media is not null) return;
             app.PlayerMoved += Refresh;
             media = app.Media;
@@ -212,6 +213,11 @@ internal sealed class NowPlayingPill : Border
             if (music is not null) music.Changed -= Refresh;
             media = null;
             music = null;
+            // A detached pill keeps no timer ticking and no lookup pending; clearing the key lets
+            // the next Loaded fetch this song's lyrics again.
+            lyricTimer.Stop();
+            lookup?.Cancel();
+            lyricKey = "";
         };
     }
 
@@ -376,6 +382,8 @@ internal sealed class NowPlayingPill : Border
 
     private void Refresh()
     {
+        // Unloaded nulls both sources; a lyrics lookup that ends after that has nothing to draw.
+        if (media is null || music is null) return;
         // Hidden while the player is detached, or when nothing is playing.
         if (((App)Application.Current).Detached || (media?.HasMedia != true && !ShowingMusic))
         {

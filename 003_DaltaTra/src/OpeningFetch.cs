@@ -35,6 +35,9 @@ internal static class OpeningFetch
     /// </summary>
     private static async Task<bool> Run(Action<int>? progress)
     {
+        // Yielding first returns the task to EnsureAsync before any of the body runs, so the
+        // finally below clears running only after it was stored, even when no other await is met.
+        await Task.Yield();
         try
         {
             if (File.Exists(Saver.VideoPath)) return true;

@@ -947,7 +947,7 @@ sealed class SettingsWindow : Window
 
     /// <summary>
     /// Adds a 0 to 1 slider with a percentage readout; P0 shows 0.35 as a whole percentage such as
-    /// 35%. set runs on every change, while Save waits for the mouse button to be released.
+    /// 35%. set runs on every change, while Save waits for the mouse button or key to be released.
     /// </summary>
     static void Volume(Panel p, string title, double value, Action<double> set)
     {
@@ -961,6 +961,7 @@ sealed class SettingsWindow : Window
             VerticalAlignment = VerticalAlignment.Center, IsMoveToPointEnabled =true };
         s.ValueChanged += (_,a) => { pct.Text = $"{a.NewValue:P0}"; set(a.NewValue); };
         s.PreviewMouseUp += (_, _) => ((App)Application.Current).Settings.Save();
+        s.PreviewKeyUp += (_, _) => ((App)Application.Current).Settings.Save();
         row.Children.Add(s);
         p.Children.Add(row);
     }
@@ -1011,7 +1012,8 @@ sealed class SettingsWindow : Window
 
     /// <summary>
     /// Builds a page in a hidden window and returns its content as a standalone element. The key
-    /// "UpdatesReady" opens the Updates page in sample mode.
+    /// "UpdatesReady" opens the Updates page in sample mode. The window is closed once its content
+    /// is detached, which also detaches the Updates page from app.Updates.Changed.
     /// </summary>
     internal static FrameworkElement ShotContent(App app, string section)
     {
@@ -1022,6 +1024,7 @@ sealed class SettingsWindow : Window
         // The root is detached from the window first, because an element can have only one logical
         // parent and the caller places it elsewhere.
         shotSettings.Content = null;
+        shotSettings.Close();
         // Background, font and foreground are copied onto the root because, once detached, it no
         // longer inherits them from the window.
         root.Background = shotSettings.Background;

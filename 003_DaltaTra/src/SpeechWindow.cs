@@ -197,8 +197,10 @@ public sealed class SpeechWindow : W.Window
         b.SetFrame(style);
         b.text.Text = "Glad you stopped by.";
         // Detaching root from the window lets the caller place it in another tree, since an
-        // element can have only one parent; the window itself is never shown.
+        // element can have only one parent; the window itself is never shown, and is closed so it
+        // does not stay registered with the application.
         b.Content = null;
+        b.Close();
         return b.root;
     }
 

@@ -63,6 +63,11 @@ public partial class TaskbarWindow : AppBarWindow
     private long quickClosed = -500;
     DispatcherTimer? hoverTimer;
     /// <summary>
+    /// The task or bar menu opened last; while it is open the dock stays up and no hover preview
+    /// appears.
+    /// </summary>
+    ContextMenu? openMenu;
+    /// <summary>
     /// Rest X of each task item inside the list, from the previous layout pass; TrackMotion
     /// animates from this value to the new one.
     /// </summary>
@@ -140,7 +145,7 @@ public partial class TaskbarWindow : AppBarWindow
     /// </summary>
     protected override bool ShouldAllowAutoHide() =>
         base.ShouldAllowAutoHide() && !OverflowPopup.IsOpen && !CalendarPopup.IsOpen &&
-        ContextMenu?.IsOpen != true && !app.StartOpen && !PreviewOpen && !widgetPopup.IsOpen &&
+        openMenu?.IsOpen != true && !app.StartOpen && !PreviewOpen && !widgetPopup.IsOpen &&
         quick?.IsOpen != true && dragItem == null && !pinDragActive && !DockPill.IsMouseCaptured;
 
     /// <summary>
@@ -433,7 +438,7 @@ public partial class TaskbarWindow : AppBarWindow
         hoverTimer.Tick += (_, _) => { hoverTimer?.Stop();
             // The timer checks again when it fires: still hovered, still running, and no context
             // menu open.
-            if (btn.IsMouseOver && it.IsRunning && ContextMenu?.IsOpen != true) Preview.ShowFor(it, btn); };
+            if (btn.IsMouseOver && it.IsRunning && openMenu?.IsOpen != true) Preview.ShowFor(it, btn); };
         hoverTimer.Start();
     }
 
@@ -896,7 +901,7 @@ public partial class TaskbarWindow : AppBarWindow
     void ShowTaskMenu(FrameworkElement anchor, TaskItem it)
     {
         // A new menu is built each time, so it always reflects the current windows and pin state.
-        var menu = new ContextMenu { PlacementTarget = anchor, Placement = PlacementMode.Top };
+        var menu = openMenu = new ContextMenu { PlacementTarget = anchor, Placement = PlacementMode.Top };
         foreach (var w in it.Windows)
         {
             // An untitled window falls back to the program name; titles over 48 characters become
@@ -980,7 +985,7 @@ public partial class TaskbarWindow : AppBarWindow
     {
         // Skipped when a task button or tray cell already handled the right-click.
         if (e.Handled) return;
-        var m = new ContextMenu { Placement = PlacementMode.MousePoint };
+        var m = openMenu = new ContextMenu { Placement = PlacementMode.MousePoint };
         Add(m, "Seltabex Settings", () => SettingsWindow.ShowFor(app, "Bar"), "\uE713");
         // The installer and companion entries appear only when Paths.Midnight is set.
         if (Paths.Midnight)
