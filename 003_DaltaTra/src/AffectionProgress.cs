@@ -336,7 +336,7 @@ namespace DaltaTra
                 BestStreak = Streak;
                 TotalPats = Pats;
                 TotalWins = Wins;
-                TotalGames = GamesPlayed = TotalWins;
+                TotalGames = GamesPlayed;
                 TotalRounds = Shots;
             }
             // The same day or an earlier one changes nothing further. The return value then

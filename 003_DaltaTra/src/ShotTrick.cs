@@ -184,6 +184,8 @@ sealed class ShotTrick : Window
         Closed += (_, _) =>
         {
             open = null;
+            // Glass frame cycles run on their own timers, so they are stopped with the window.
+            foreach (var g in glasses) if (g.Tag is (Image img, _, _, _)) Flip(img, [], false);
         };
         // The stage is handed back on every close, including closes that do not go through Leave.
         Closing += (_, _) => pet.LeaveStage();
@@ -326,6 +328,8 @@ sealed class ShotTrick : Window
         shots = new[] { PetRoutines.DrinkResult.Good, PetRoutines.DrinkResult.Dud, PetRoutines.DrinkResult.TooStrong }
             .OrderBy(_ => rng.Next()).ToArray();
 
+        // The old glasses' frame cycles are stopped before they are dropped.
+        foreach (var old in glasses) if (old.Tag is (Image img, _, _, _)) Flip(img, [], false);
         glassRow.Children.Clear();
         glasses.Clear();
         for (int i = 0; i < 3; i++)

@@ -121,7 +121,8 @@ static class WindowGhost
         covering = null;
         if (Environment.GetEnvironmentVariable("SELTABEX_FLIGHT_LOG") != null && !restoring)
             Paths.Log($"flight covered={covered}");
-        if (stop.IsCancellationRequested) return;
+        // A cancelled flight parks a cover that it would have carried on.
+        if (stop.IsCancellationRequested) { if (covered) SetWindowPos(Surface().Handle, -1, -32000, -32000, 1, 1, 0x0210); return; }
         var clock = Stopwatch.StartNew();
         // The order of preference is the held cover, then a matching staged plan, then a fresh
         // Stage. A restore always stages fresh, because Stage seeks the view to the restore start

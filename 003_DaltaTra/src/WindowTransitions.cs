@@ -338,9 +338,6 @@ namespace DaltaTra
             {
                 return running;
             }
-            // The old picture is removed before the capacity check, so it is gone even when the
-            // request is then refused.
-            cache.Remove(hwnd);
             // With two captures running, the caller gets an already completed null result instead
             // of a queued capture.
             if (capturing.Count >= 2)
@@ -434,13 +431,13 @@ namespace DaltaTra
                 // A missing picture, or one older than 8 seconds, triggers a capture that is
                 // waited on for at most 65 ms. For example, with a 9-second-old picture and a
                 // capture that takes 100 ms, the old picture is used. If the capture finishes in
-                // 40 ms, the new one is used instead.
+                // 40 ms, the new one is used instead, unless it was refused or came back empty.
                 if (shot is null || Environment.TickCount64 - cached.at > 8000)
                 {
                     var capture = GetPicture(hwnd, pid);
                     if (await Task.WhenAny(capture, Task.Delay(65)) == capture)
                     {
-                        shot = await capture;
+                        shot = await capture ?? shot;
                     }
                 }
 

@@ -53,6 +53,13 @@ public sealed class ShellPetTests : IDisposable
         Assert.True(loaded.Record(day.AddDays(1), AffectionAction.Pat));
         Assert.Equal((1, 4, 0, 8, 1), (loaded.Pats, loaded.TotalPats, loaded.CompanySeconds, loaded.Points, loaded.Streak));
         Assert.Equal("Rose", loaded.Equipped(Perk.Caption));
+
+        // A stored record that was never rolled keeps today's games and seeds the all-time totals
+        // from them.
+        File.WriteAllText(Bond, $"{{\"Day\":\"{day:yyyy-MM-dd}\",\"Wins\":1,\"GamesPlayed\":3}}");
+        var stored = Affection.Load(Bond);
+        Assert.True(stored.RollTo(day));
+        Assert.Equal((3, 3, 1), (stored.GamesPlayed, stored.TotalGames, stored.TotalWins));
     }
 
     [Fact]
