@@ -337,6 +337,7 @@ namespace DaltaTra
                 TotalPats = Pats;
                 TotalWins = Wins;
                 TotalGames = GamesPlayed;
+                TotalTosses = Tosses;
                 TotalRounds = Shots;
             }
             // The same day or an earlier one changes nothing further. The return value then

@@ -56,10 +56,10 @@ public sealed class ShellPetTests : IDisposable
 
         // A stored record that was never rolled keeps today's games and seeds the all-time totals
         // from them.
-        File.WriteAllText(Bond, $"{{\"Day\":\"{day:yyyy-MM-dd}\",\"Wins\":1,\"GamesPlayed\":3}}");
+        File.WriteAllText(Bond, $"{{\"Day\":\"{day:yyyy-MM-dd}\",\"Wins\":1,\"GamesPlayed\":3,\"Tosses\":2}}");
         var stored = Affection.Load(Bond);
         Assert.True(stored.RollTo(day));
-        Assert.Equal((3, 3, 1), (stored.GamesPlayed, stored.TotalGames, stored.TotalWins));
+        Assert.Equal((3, 3, 1, 2), (stored.GamesPlayed, stored.TotalGames, stored.TotalWins, stored.TotalTosses));
     }
 
     [Fact]
