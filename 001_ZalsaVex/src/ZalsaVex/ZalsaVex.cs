@@ -226,7 +226,7 @@ internal sealed class NightWatch : Window
     /// <summary>
     /// Drives the redraw on each minute boundary; it starts on Loaded and stops on Closed.
     /// </summary>
-    private readonly DispatcherTimer minute = new() { Interval = TimeSpan.FromMinutes(1) };
+    private readonly DispatcherTimer minute = new();
     /// <summary>
     /// Blocks overlapping runs of the async Update, for example a timer tick arriving while a media
     /// query is still awaiting.
