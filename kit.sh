@@ -9,5 +9,5 @@ kit=$(realpath -m "${1:-kit}")
 setup="$kit/Seltabex Bell setup files"
 windows=(-c Release -r win-x64 --self-contained false)
 dotnet publish Install/Install.csproj -c Release -o "$kit"
-dotnet publish 001_ZalsaVex/ZalsaVex.csproj "${windows[@]}" -o "$setup"
-dotnet publish 003_DaltaTra/DaltaTra.csproj "${windows[@]}" -o "$setup/Shell"
+dotnet publish ZalsaVex/ZalsaVex.csproj "${windows[@]}" -o "$setup"
+dotnet publish DaltaTra/DaltaTra.csproj "${windows[@]}" -o "$setup/Shell"
