@@ -20,7 +20,7 @@ static class Install
     static int Main(string[] args)
     {
         string here = AppDomain.CurrentDomain.BaseDirectory;
-        string setup = Path.Combine(Path.Combine(here, Folder), "ZalsaVex.exe");
+        string setup = Path.Combine(here, Folder, "ZalsaVex.exe");
 
         if (!File.Exists(setup))
         {
@@ -37,7 +37,7 @@ static class Install
                       "Extract the whole ZIP again, then open \"Install Seltabex Bell\".",
                 "Seltabex Bell",
                 MessageBoxButtons.OK,
-                MessageBoxIcon.Asterisk);
+                MessageBoxIcon.Information);
             return 1;
         }
 
