@@ -348,14 +348,14 @@ internal sealed class NightWatch : Window
         // ellipsis so long titles cannot push into the meters below.
         foreach (var item in new[] { song, by }) { item.TextWrapping = TextWrapping.NoWrap; item.TextTrimming = TextTrimming.CharacterEllipsis; }
         p.Box(24, 211, 252, 1, Design.Line);
-        // The first parameter is the row's vertical position, not a width. Twenty segments each
+        // Each row starts at y. Twenty segments each
         // stand for 5 percent: a load of 43 lights segments 0 through 8, nine in all. A negative
         // load lights none and shows a dash.
-        void Meter(int w, string label, int load, string tint)
+        void Meter(int y, string label, int load, string tint)
         {
-            p.Label(label, 24, w, 14, Design.Dim, "tall");
-            for (var i = 0; i < 20; i++) p.Box(69 + i * 8, w + 5, 6, 12, i * 5 < load ? tint : "493448", radius: 1);
-            p.Label(load < 0 ? "—" : load + "%", 237, w, 14, tint, "tall");
+            p.Label(label, 24, y, 14, Design.Dim, "tall");
+            for (var i = 0; i < 20; i++) p.Box(69 + i * 8, y + 5, 6, 12, i * 5 < load ? tint : "493448", radius: 1);
+            p.Label(load < 0 ? "—" : load + "%", 237, y, 14, tint, "tall");
         }
         Meter(228, "RAM", ram, Design.Pink);
         Meter(263, "DISK", disk, Design.Mint);
