@@ -87,7 +87,7 @@ internal static class Design
         double h, Action action, bool primary = false, bool invisible = false)
     {
         var surface = primary ? "FF6498" : "362034";
-        var focus = "86E3D8"; var hover = "FFF1E6"; var outline = primary ? "FF98B3" : "624054";
+        var focus = Mint; var hover = Cream; var outline = primary ? "FF98B3" : Line;
         // Recomputes the button's brushes from its current state. Keyboard focus outranks hover,
         // which outranks the resting outline. An invisible button keeps a transparent fill until
         // hovered.
@@ -96,7 +96,7 @@ internal static class Design
                 invisible ? "00000000" : outline);
             b.BorderThickness = new(b.IsKeyboardFocused ? 3 : 1);
             b.Background = Studio.Ink(invisible ? b.IsMouseOver ? "10FFD8E4" : "00000000" : primary ?
-                b.IsMouseOver ? "FF91B6" : "FF6098" :
+                b.IsMouseOver ? "FF91B6" : Pink :
                 b.IsMouseOver ? "512A43" : "362034");
         }
         // The template binds the Border's background, brush and thickness to the button's own
