@@ -276,7 +276,7 @@ internal static class Studio
             writer.Write(new byte[24]);
             var pixels = new byte[4 * size * size];
             new FormatConvertedBitmap(Symbol(name, size), PixelFormats.Bgra32, null, 0).CopyPixels(pixels, 4 * size, 0);
-            var opaque = new byte[mask * size];
+            var transparent = new byte[mask * size];
             for (var y = 0; y < size; y++)
             {
                 // Rows are written bottom-up, as the bitmap format expects.
@@ -284,9 +284,9 @@ internal static class Studio
                 writer.Write(pixels, row, size * 4);
                 // A set bit marks a fully transparent pixel, with the high bit leftmost. Mask rows
                 // follow the same bottom-up order as the color rows.
-                for (var x = 0; x < size; x++) if (pixels[row + 4 * x + 3] == 0) opaque[y * mask + x / 8] |= (byte)(128 >> x % 8);
+                for (var x = 0; x < size; x++) if (pixels[row + 4 * x + 3] == 0) transparent[y * mask + x / 8] |= (byte)(128 >> x % 8);
             }
-            writer.Write(opaque);
+            writer.Write(transparent);
             // Moves the data offset past this image so the next entry points after it.
             offset += length; file.Position = at;
         }
