@@ -97,9 +97,9 @@ internal sealed class Package {
                 Copy(Path.Combine("Assets", folder, Path.GetFileName(source)));
             }
         }
-        foreach (var peel in new[] { "seal", "speech_box", "speech_tape", "speech_wait",
+        foreach (var image in new[] { "seal", "speech_box", "speech_tape", "speech_wait",
                      "look", "start_ring", "start_spiral", "peek", "heart", "reach", "bell" }) {
-            Copy($@"Assets\img\{peel}.png");
+            Copy($@"Assets\img\{image}.png");
         }
         for (var i = 0; i < 10; i++) {
             Copy($@"Assets\img\pink{i}.png");
