@@ -91,8 +91,7 @@ internal sealed class Transaction {
     /// </summary>
     public void Extend(Receipt receipt, Entry[] entries) {
         if (entries.Length == 0) return;
-        var next = receipt with { Steps = [.. receipt.Steps, .. entries], Complete = false };
-        var state = next;
+        var state = receipt with { Steps = [.. receipt.Steps, .. entries], Complete = false };
         try {
             foreach (var entry in entries) Write(ref state, entry);
             journal.Commit(state with { Complete = true });
