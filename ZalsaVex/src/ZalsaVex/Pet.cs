@@ -101,7 +101,7 @@ sealed record Performance(
     /// Every file the piece needs: the music, the tables, the voices, the lip pictures and
     /// every picture of every clip it can reach.
     public IEnumerable<string> Assets() {
-        yield return "music/bgm010.mp3";
+        yield return "music/" + Cue.Music;
         yield return "voice/voice.json";
         yield return "pet/pet.json";
         yield return "pet/mouth.json";
