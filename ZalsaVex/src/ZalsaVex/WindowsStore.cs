@@ -336,8 +336,8 @@ internal sealed class WindowsStore : IStore
                 // The value did not exist before, so it is deleted, ignoring its absence. Keys
                 // that Read found missing are then removed nearest first, and only while they are
                 // empty.
-                using (var value = Registry.CurrentUser.OpenSubKey(c.Target, true))
-                    value?.DeleteValue(c.Name, false);
+                using (var key = Registry.CurrentUser.OpenSubKey(c.Target, true))
+                    key?.DeleteValue(c.Name, false);
                 foreach (var path in b.Missing ?? [])
                 {
                     using var empty = Registry.CurrentUser.OpenSubKey(path);
