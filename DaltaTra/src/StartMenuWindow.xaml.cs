@@ -102,8 +102,8 @@ public partial class StartMenuWindow : Window
         var src = PresentationSource.FromVisual(this);
         // M11 is the device-to-WPF scale, e.g. 1/1.5 at 150%, so device x 1500 becomes 1000. With
         // no presentation source the scale falls back to 1.
-        var dpi = src == null ? 1 : src.CompositionTarget.TransformFromDevice.M11;
-        return PointToScreen(e.GetPosition(this)).X * dpi;
+        var scale = src == null ? 1 : src.CompositionTarget.TransformFromDevice.M11;
+        return PointToScreen(e.GetPosition(this)).X * scale;
     }
 
     void Poster_Down(object sender, MouseButtonEventArgs e)
