@@ -508,10 +508,10 @@ sealed class SettingsWindow : Window
         void Refresh()
         {
             string? version = sample ? Updater.CurrentText : up?.ReadyVersion;
-            bool rolledBack = sample || Updater.CanRollBack;
+            bool canRollBack = sample || Updater.CanRollBack;
             // A missing updater counts as idle.
             bool busy = up?.Busy ?? false;
-            status.Text = up?.Status is { Length: > 0 } todayStatus ? todayStatus
+            status.Text = up?.Status is { Length: > 0 } message ? message
                 : version is null ? "Ready to check for updates." : "";
             status.Visibility = status.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
             ready.Text = "Version " + version + " is ready to install.";
@@ -524,8 +524,8 @@ sealed class SettingsWindow : Window
             // rollback cannot start on top of another.
             install.IsEnabled = restore.IsEnabled = check.IsEnabled = !busy;
             actions.Opacity = restore.Opacity = busy ? .5 : 1;
-            restore.Visibility = rolledBack ? Visibility.Visible : Visibility.Collapsed;
-            previous.Text = rolledBack
+            restore.Visibility = canRollBack ? Visibility.Visible : Visibility.Collapsed;
+            previous.Text = canRollBack
                 ? "Restarts Seltabex and skips this release on future checks. Your preferences stay in place."
                 : "No previous version saved. After an update, you can return to the last version here.";
         }
