@@ -355,16 +355,16 @@ public partial class TaskbarWindow : AppBarWindow
             if (e.Delta == 0 || Paths.Preview) return;
             // Process ids behind this task's windows; an id of 0 means none was found and is
             // dropped.
-            var others = task.Windows.Select(w => SessionVolume.WindowProcess(w.Handle))
+            var pids = task.Windows.Select(w => SessionVolume.WindowProcess(w.Handle))
                 .Where(pid => pid != 0).ToHashSet();
-            if (others.Count == 0) return; // no process found behind the windows
+            if (pids.Count == 0) return; // no process found behind the windows
             // Process ids behind every other task's windows, passed to SessionVolume.Adjust beside
             // this task's own set.
             var siblings = app.Model.Items.Where(t => t != task)
                 .SelectMany(t => t.Windows).Select(w => SessionVolume.WindowProcess(w.Handle)).ToHashSet();
             // Adjust may return null, and then no volume display appears; otherwise the display
             // shows the new level, the mute state and the task's name.
-            if (SessionVolume.Adjust(others, siblings, e.Delta) is { } reading)
+            if (SessionVolume.Adjust(pids, siblings, e.Delta) is { } reading)
                 app.ShowVolume(reading.Percent, reading.Muted, task.Name);
             return;
         }
