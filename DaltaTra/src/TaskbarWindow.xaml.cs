@@ -663,11 +663,11 @@ public partial class TaskbarWindow : AppBarWindow
 
         // The pin marker's Canvas is the bar's layout origin, without the live
         // offsets the task strip also carries.
-        var marker = (FrameworkElement)PinMarker.Parent;
-        var dip = container.TranslatePoint(new Point(container.ActualWidth / 2, container.ActualHeight / 2), marker);
+        var canvas = (FrameworkElement)PinMarker.Parent;
+        var dip = container.TranslatePoint(new Point(container.ActualWidth / 2, container.ActualHeight / 2), canvas);
         // A button outside the strip's visible span gives no anchor.
-        if (dip.X < 0 || dip.X > marker.ActualWidth) return null;
-        var cursor = marker.PointToScreen(dip);
+        if (dip.X < 0 || dip.X > canvas.ActualWidth) return null;
+        var center = canvas.PointToScreen(dip);
         // The rectangle lives on the window's monitor, whether she sits on the bar or the dock.
         if (WindowCapture.MonitorAt(PointToScreen(new Point(ActualWidth / 2, ActualHeight / 2))) is not { } monitor)
             return null;
@@ -678,12 +678,12 @@ public partial class TaskbarWindow : AppBarWindow
         // wide.
         double width = icon * m.M11, height = icon * m.M22;
         // A hidden dock sits below the monitor; aim at where its body shows.
-        if (IsDock && cursor.Y + height / 2 > monitor.Bottom)
-            cursor.Y = monitor.Bottom - (8 + DockBody.Height / 2) * m.M22;
+        if (IsDock && center.Y + height / 2 > monitor.Bottom)
+            center.Y = monitor.Bottom - (8 + DockBody.Height / 2) * m.M22;
 
-        return cursor.X >= monitor.X && cursor.X < monitor.Right
-               && cursor.Y >= monitor.Y && cursor.Y < monitor.Bottom
-            ? new FlightRect(cursor.X - width / 2, cursor.Y - height / 2, width, height)
+        return center.X >= monitor.X && center.X < monitor.Right
+               && center.Y >= monitor.Y && center.Y < monitor.Bottom
+            ? new FlightRect(center.X - width / 2, center.Y - height / 2, width, height)
             : null;
     }
 
