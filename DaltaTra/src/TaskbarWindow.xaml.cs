@@ -240,7 +240,7 @@ public partial class TaskbarWindow : AppBarWindow
         Rim.BorderBrush = new SolidColorBrush(Light(255));
         Rim.Visibility = Visibility.Visible;
     }
-    long dismissed = -500;
+    long widgetClosed = -500;
 
     /// <summary>
     /// The dock registers as an auto-hide app bar with DockHeight; the bar reserves BarHeight of
@@ -1263,7 +1263,7 @@ public partial class TaskbarWindow : AppBarWindow
     /// </summary>
     void ConnectWidgets()
     {
-        widgetPopup.Closed += (_, _) => { dismissed = Environment.TickCount64; widgetPopup.Child = null; };
+        widgetPopup.Closed += (_, _) => { widgetClosed = Environment.TickCount64; widgetPopup.Child = null; };
         Closed += (_, _) => widgetPopup.IsOpen = false;
         if (!Paths.Preview) BuildWidgets();
     }
@@ -1289,7 +1289,7 @@ public partial class TaskbarWindow : AppBarWindow
             {
                 // The 200 ms guard applies only to the chip whose card is open; a click on another
                 // chip switches cards.
-                if (ReferenceEquals(opened, item) && (widgetPopup.IsOpen || Environment.TickCount64 - dismissed < 200))
+                if (ReferenceEquals(opened, item) && (widgetPopup.IsOpen || Environment.TickCount64 - widgetClosed < 200))
                 { widgetPopup.IsOpen = false; return; }
                 CalendarPopup.IsOpen = OverflowPopup.IsOpen = false;
                 if (quick != null) quick.IsOpen = false;
