@@ -278,10 +278,8 @@ public partial class TaskbarWindow : AppBarWindow
         };
         // The template binds each button's Width and Height to Tag.Cell, and FlightAnchor reads
         // Tag.Icon, so both lists carry their own Sizes.
-        var metrics = new Sizes { Cell = 44, Icon = 28 };
-        BarTasks.Tag = metrics;
-        var dockMetrics = new Sizes { Cell = 50, Icon = 36 };
-        DockTasks.Tag = dockMetrics;
+        BarTasks.Tag = new Sizes { Cell = 44, Icon = 28 };
+        DockTasks.Tag = new Sizes { Cell = 50, Icon = 36 };
         (dock ? DockTasks : BarTasks).ItemsSource = app.Model.Items;
         PinHint.Text = dock ? "Right-click to pin or unpin" : "Right-click to pin to bar";
         // CenterApps reads all three widths, so it runs again when any of them changes.
@@ -1042,7 +1040,7 @@ public partial class TaskbarWindow : AppBarWindow
         }
     }
 
-    bool IsOverflow(FrameworkElement cell) => ((Visual)OverflowTray).IsAncestorOf(cell);
+    bool IsOverflow(FrameworkElement cell) => OverflowTray.IsAncestorOf(cell);
     /// <summary>
     /// Placement is refreshed on every hover, so the icon knows its current screen rectangle even
     /// after the strip has shifted.
@@ -1062,7 +1060,7 @@ public partial class TaskbarWindow : AppBarWindow
     /// The tray icon being dragged, or null; trayFrom and trayTo are its starting and current
     /// indexes in TrayCells.
     /// </summary>
-    ManagedShell.WindowsTray.NotifyIcon? trayDrag;
+    NotifyIcon? trayDrag;
     int trayFrom, trayTo;
 
     void Tray_MouseDown(object sender, MouseButtonEventArgs e)
@@ -1179,7 +1177,7 @@ public partial class TaskbarWindow : AppBarWindow
         press.Cell.BeginAnimation(OpacityProperty, null);
         press.Cell.Opacity = 1;
         if (up) icon.Unpin();
-        else if (trayTo != trayFrom && trayTo < cells.Count && cells[trayTo].DataContext is ManagedShell.WindowsTray.NotifyIcon target)
+        else if (trayTo != trayFrom && trayTo < cells.Count && cells[trayTo].DataContext is NotifyIcon target)
             icon.Pin(target.PinOrder);
         else return true;
         app.SaveTrayPins(); app.Play(Cue.Pin);
