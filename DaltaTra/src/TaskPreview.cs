@@ -30,7 +30,7 @@ internal sealed class TaskPreview : Window
     [StructLayout(LayoutKind.Sequential)]
     private struct SIZE { public int X, Y; }
     [StructLayout(LayoutKind.Sequential)]
-    private struct THUMBPROPS
+    private struct DWM_THUMBNAIL_PROPERTIES
     {
         public int dwFlags;
         public RECT rcDestination, rcSource;
@@ -45,7 +45,7 @@ internal sealed class TaskPreview : Window
     [DllImport("dwmapi.dll")]
     private static extern int DwmUnregisterThumbnail(nint thumb);
     [DllImport("dwmapi.dll")]
-    private static extern int DwmUpdateThumbnailProperties(nint thumb, ref THUMBPROPS props);
+    private static extern int DwmUpdateThumbnailProperties(nint thumb, ref DWM_THUMBNAIL_PROPERTIES props);
     [DllImport("dwmapi.dll")]
     private static extern int DwmQueryThumbnailSourceSize(nint thumb, out SIZE size);
     [DllImport("dwmapi.dll")]
@@ -256,7 +256,7 @@ internal sealed class TaskPreview : Window
             // the RECT.
             var p1 = dpi.Transform(new Point(tl.X + (ThumbW - w) / 2, tl.Y + (ThumbH - h) / 2));
             var p2 = dpi.Transform(new Point(tl.X + (ThumbW + w) / 2, tl.Y + (ThumbH + h) / 2));
-            var props = new THUMBPROPS
+            var props = new DWM_THUMBNAIL_PROPERTIES
             {
                 dwFlags = DWM_TNP_RECTDESTINATION | DWM_TNP_OPACITY | DWM_TNP_VISIBLE | DWM_TNP_SOURCECLIENTAREAONLY,
                 rcDestination = new RECT { L = (int)p1.X, T = (int)p1.Y, R = (int)p2.X, B = (int)p2.Y },
