@@ -240,7 +240,7 @@ public partial class TaskbarWindow : AppBarWindow
         Rim.BorderBrush = new SolidColorBrush(Light(255));
         Rim.Visibility = Visibility.Visible;
     }
-    long dismissed = -500;
+    long widgetClosed = -500;
 
     /// <summary>
     /// The dock registers as an auto-hide app bar with DockHeight; the bar reserves BarHeight of
@@ -278,10 +278,8 @@ public partial class TaskbarWindow : AppBarWindow
         };
         // The template binds each button's Width and Height to Tag.Cell, and FlightAnchor reads
         // Tag.Icon, so both lists carry their own Sizes.
-        var metrics = new Sizes { Cell = 44, Icon = 28 };
-        BarTasks.Tag = metrics;
-        var dockMetrics = new Sizes { Cell = 50, Icon = 36 };
-        DockTasks.Tag = dockMetrics;
+        BarTasks.Tag = new Sizes { Cell = 44, Icon = 28 };
+        DockTasks.Tag = new Sizes { Cell = 50, Icon = 36 };
         (dock ? DockTasks : BarTasks).ItemsSource = app.Model.Items;
         PinHint.Text = dock ? "Right-click to pin or unpin" : "Right-click to pin to bar";
         // CenterApps reads all three widths, so it runs again when any of them changes.
@@ -355,16 +353,16 @@ public partial class TaskbarWindow : AppBarWindow
             if (e.Delta == 0 || Paths.Preview) return;
             // Process ids behind this task's windows; an id of 0 means none was found and is
             // dropped.
-            var others = task.Windows.Select(w => SessionVolume.WindowProcess(w.Handle))
+            var pids = task.Windows.Select(w => SessionVolume.WindowProcess(w.Handle))
                 .Where(pid => pid != 0).ToHashSet();
-            if (others.Count == 0) return; // no process found behind the windows
+            if (pids.Count == 0) return; // no process found behind the windows
             // Process ids behind every other task's windows, passed to SessionVolume.Adjust beside
             // this task's own set.
             var siblings = app.Model.Items.Where(t => t != task)
                 .SelectMany(t => t.Windows).Select(w => SessionVolume.WindowProcess(w.Handle)).ToHashSet();
             // Adjust may return null, and then no volume display appears; otherwise the display
             // shows the new level, the mute state and the task's name.
-            if (SessionVolume.Adjust(others, siblings, e.Delta) is { } reading)
+            if (SessionVolume.Adjust(pids, siblings, e.Delta) is { } reading)
                 app.ShowVolume(reading.Percent, reading.Muted, task.Name);
             return;
         }
@@ -663,11 +661,11 @@ public partial class TaskbarWindow : AppBarWindow
 
         // The pin marker's Canvas is the bar's layout origin, without the live
         // offsets the task strip also carries.
-        var marker = (FrameworkElement)PinMarker.Parent;
-        var dip = container.TranslatePoint(new Point(container.ActualWidth / 2, container.ActualHeight / 2), marker);
+        var canvas = (FrameworkElement)PinMarker.Parent;
+        var dip = container.TranslatePoint(new Point(container.ActualWidth / 2, container.ActualHeight / 2), canvas);
         // A button outside the strip's visible span gives no anchor.
-        if (dip.X < 0 || dip.X > marker.ActualWidth) return null;
-        var cursor = marker.PointToScreen(dip);
+        if (dip.X < 0 || dip.X > canvas.ActualWidth) return null;
+        var center = canvas.PointToScreen(dip);
         // The rectangle lives on the window's monitor, whether she sits on the bar or the dock.
         if (WindowCapture.MonitorAt(PointToScreen(new Point(ActualWidth / 2, ActualHeight / 2))) is not { } monitor)
             return null;
@@ -678,12 +676,12 @@ public partial class TaskbarWindow : AppBarWindow
         // wide.
         double width = icon * m.M11, height = icon * m.M22;
         // A hidden dock sits below the monitor; aim at where its body shows.
-        if (IsDock && cursor.Y + height / 2 > monitor.Bottom)
-            cursor.Y = monitor.Bottom - (8 + DockBody.Height / 2) * m.M22;
+        if (IsDock && center.Y + height / 2 > monitor.Bottom)
+            center.Y = monitor.Bottom - (8 + DockBody.Height / 2) * m.M22;
 
-        return cursor.X >= monitor.X && cursor.X < monitor.Right
-               && cursor.Y >= monitor.Y && cursor.Y < monitor.Bottom
-            ? new FlightRect(cursor.X - width / 2, cursor.Y - height / 2, width, height)
+        return center.X >= monitor.X && center.X < monitor.Right
+               && center.Y >= monitor.Y && center.Y < monitor.Bottom
+            ? new FlightRect(center.X - width / 2, center.Y - height / 2, width, height)
             : null;
     }
 
@@ -1042,7 +1040,7 @@ public partial class TaskbarWindow : AppBarWindow
         }
     }
 
-    bool IsOverflow(FrameworkElement cell) => ((Visual)OverflowTray).IsAncestorOf(cell);
+    bool IsOverflow(FrameworkElement cell) => OverflowTray.IsAncestorOf(cell);
     /// <summary>
     /// Placement is refreshed on every hover, so the icon knows its current screen rectangle even
     /// after the strip has shifted.
@@ -1062,7 +1060,7 @@ public partial class TaskbarWindow : AppBarWindow
     /// The tray icon being dragged, or null; trayFrom and trayTo are its starting and current
     /// indexes in TrayCells.
     /// </summary>
-    ManagedShell.WindowsTray.NotifyIcon? trayDrag;
+    NotifyIcon? trayDrag;
     int trayFrom, trayTo;
 
     void Tray_MouseDown(object sender, MouseButtonEventArgs e)
@@ -1179,7 +1177,7 @@ public partial class TaskbarWindow : AppBarWindow
         press.Cell.BeginAnimation(OpacityProperty, null);
         press.Cell.Opacity = 1;
         if (up) icon.Unpin();
-        else if (trayTo != trayFrom && trayTo < cells.Count && cells[trayTo].DataContext is ManagedShell.WindowsTray.NotifyIcon target)
+        else if (trayTo != trayFrom && trayTo < cells.Count && cells[trayTo].DataContext is NotifyIcon target)
             icon.Pin(target.PinOrder);
         else return true;
         app.SaveTrayPins(); app.Play(Cue.Pin);
@@ -1263,7 +1261,7 @@ public partial class TaskbarWindow : AppBarWindow
     /// </summary>
     void ConnectWidgets()
     {
-        widgetPopup.Closed += (_, _) => { dismissed = Environment.TickCount64; widgetPopup.Child = null; };
+        widgetPopup.Closed += (_, _) => { widgetClosed = Environment.TickCount64; widgetPopup.Child = null; };
         Closed += (_, _) => widgetPopup.IsOpen = false;
         if (!Paths.Preview) BuildWidgets();
     }
@@ -1289,7 +1287,7 @@ public partial class TaskbarWindow : AppBarWindow
             {
                 // The 200 ms guard applies only to the chip whose card is open; a click on another
                 // chip switches cards.
-                if (ReferenceEquals(opened, item) && (widgetPopup.IsOpen || Environment.TickCount64 - dismissed < 200))
+                if (ReferenceEquals(opened, item) && (widgetPopup.IsOpen || Environment.TickCount64 - widgetClosed < 200))
                 { widgetPopup.IsOpen = false; return; }
                 CalendarPopup.IsOpen = OverflowPopup.IsOpen = false;
                 if (quick != null) quick.IsOpen = false;
