@@ -49,8 +49,8 @@ namespace DaltaTra
             // The id alternates between two values so the new hotkey can be registered before the
             // old one is freed; if registration fails, the earlier chord stays bound and in use.
             var id = registeredId == BaseId ? BaseId + 1 : BaseId;
-            if (!Native.RegisterHotKey(messages.Handle, id, (uint)next.Modifiers | 0x4000,
-                    next.Key)) return false;      // MOD_NOREPEAT
+            if (!Native.RegisterHotKey(messages.Handle, id, (uint)next.Modifiers | Native.MOD_NOREPEAT,
+                    next.Key)) return false;
             if (registeredId != 0) Native.UnregisterHotKey(messages.Handle, registeredId);
             registeredId = id; chord = next;
             return true;
@@ -60,7 +60,7 @@ namespace DaltaTra
         {
             // 0x0312 is WM_HOTKEY with the hotkey id in wParam; other messages, and ids this class
             // did not register, pass through unhandled.
-            if (msg != 0x0312 || wParam.ToInt64() != registeredId || chord == null) return IntPtr.Zero;
+            if (msg != Native.WM_HOTKEY || wParam.ToInt64() != registeredId || chord == null) return IntPtr.Zero;
             handled = true;
             // A chord pressed while the wheel is already open is consumed but ignored, so only one
             // wheel exists at a time.
@@ -133,7 +133,7 @@ namespace DaltaTra
             release.Tick += (_, _) =>
             {
                 // 0x1B is Escape; Escape wins over a release seen on the same tick.
-                if (Down(0x1B)) Finish(false);
+                if (Down(Native.Escape)) Finish(false);
                 else if (!Down((int)chord.Key) || !ModifiersHeld()) Finish(true);
             };
         }
@@ -162,10 +162,10 @@ namespace DaltaTra
         /// matter.
         /// </summary>
         private bool ModifiersHeld() =>
-            (!chord.Modifiers.HasFlag(WheelModifiers.Alt) || Down(0x12))
-            && (!chord.Modifiers.HasFlag(WheelModifiers.Ctrl) || Down(0x11))
-            && (!chord.Modifiers.HasFlag(WheelModifiers.Shift) || Down(0x10))
-            && (!chord.Modifiers.HasFlag(WheelModifiers.Win) || Down(0x5B) || Down(0x5C));
+            (!chord.Modifiers.HasFlag(WheelModifiers.Alt) || Down(Native.Alt))
+            && (!chord.Modifiers.HasFlag(WheelModifiers.Ctrl) || Down(Native.Control))
+            && (!chord.Modifiers.HasFlag(WheelModifiers.Shift) || Down(Native.Shift))
+            && (!chord.Modifiers.HasFlag(WheelModifiers.Win) || Down(Native.LeftWin) || Down(Native.RightWin));
 
         /// <summary>
         /// Guarded because Close raises Deactivated, which calls back in here; the selection is
@@ -208,7 +208,7 @@ namespace DaltaTra
             /// Each index is the value cast to WheelAction in Finish, so the label order in the
             /// constructor decides which action each option runs.
             /// </summary>
-            private readonly Button[] options = new Button[7];
+            private readonly Button[] options = new Button[QuickWheelRules.Count];
             private readonly TextBlock action = CompanionCard.Text("", 15, "Petal");
             internal WpfCanvas Canvas { get; } = new() { Width = Size, Height = Size,
                 Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(1, 24, 12, 24)) };   // near-transparent, still hit-tested
