@@ -29,11 +29,11 @@ internal sealed class PanelBrightness : IDisposable {
     public void Dispose() => stopped = true;
 
     private void Listen() {
-        dynamic? link = null, query = null, watcher = null;
+        dynamic? locator = null, services = null, watcher = null;
         try {
-            link = Activator.CreateInstance(Type.GetTypeFromProgID("WbemScripting.SWbemLocator", true)!);
-            query = link!.ConnectServer(".", @"root\WMI");
-            watcher = query.ExecNotificationQuery("SELECT * FROM WmiMonitorBrightnessEvent");
+            locator = Activator.CreateInstance(Type.GetTypeFromProgID("WbemScripting.SWbemLocator", true)!);
+            services = locator!.ConnectServer(".", @"root\WMI");
+            watcher = services.ExecNotificationQuery("SELECT * FROM WmiMonitorBrightnessEvent");
             while (!stopped) {
                 dynamic? evt = null;
                 try {
@@ -54,8 +54,8 @@ internal sealed class PanelBrightness : IDisposable {
         } finally {
             // Released in reverse order of creation.
             if (watcher is not null) Marshal.ReleaseComObject(watcher);
-            if (query is not null) Marshal.ReleaseComObject(query);
-            if (link is not null) Marshal.ReleaseComObject(link);
+            if (services is not null) Marshal.ReleaseComObject(services);
+            if (locator is not null) Marshal.ReleaseComObject(locator);
         }
     }
 }
