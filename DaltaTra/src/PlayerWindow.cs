@@ -114,12 +114,12 @@ public partial class PlayerWindow
     }
 
     private void Refresh() {
-        bool song = app.Soundtrack;
-        Song.Text = song ? app.Music.Title : app.Media.HasMedia ? app.Media.Title : "Nothing playing";
-        Artist.Text = song ? "Seltabex Bell" : app.Media.Artist;
-        Cover.Source = song ? MusicBox.Cover : app.Media.Art ?? MusicBox.Cover;
-        Play.Content = (song ? app.Music.Playing : app.Media.Playing) ? "\uE769" : "\uE768";
-        Play.IsEnabled = song || app.Media.HasMedia;
+        bool soundtrack = app.Soundtrack;
+        Song.Text = soundtrack ? app.Music.Title : app.Media.HasMedia ? app.Media.Title : "Nothing playing";
+        Artist.Text = soundtrack ? "Seltabex Bell" : app.Media.Artist;
+        Cover.Source = soundtrack ? MusicBox.Cover : app.Media.Art ?? MusicBox.Cover;
+        Play.Content = (soundtrack ? app.Music.Playing : app.Media.Playing) ? "\uE769" : "\uE768";
+        Play.IsEnabled = soundtrack || app.Media.HasMedia;
         // Forces Tick to read the timeline now rather than extrapolate from an old sample.
         sampled = 0;
         Tick();
@@ -129,8 +129,8 @@ public partial class PlayerWindow
         last = key;
         Cancel();
         if (!app.Settings.LyricsEnabled) return;
-        if (song || !app.Media.HasMedia || string.IsNullOrWhiteSpace(Artist.Text)) {
-            Plain.Text = song ? "Instrumental soundtrack" : "Waiting for a title and artist.";
+        if (soundtrack || !app.Media.HasMedia || string.IsNullOrWhiteSpace(Artist.Text)) {
+            Plain.Text = soundtrack ? "Instrumental soundtrack" : "Waiting for a title and artist.";
             return;
         }
         lookup = new();
