@@ -309,20 +309,20 @@ internal sealed class NowPlayingPill : Border
     {
         if (Application.Current is not App { } app || lyric is null) return;
         var now = Environment.TickCount64;
-        var music = ShowingMusic;
+        var barMusic = ShowingMusic;
         // The platform timeline is read when there is no sample yet or the last one is at least
         // 500 ms old; bar music is read on every tick.
-        if ((sampled == 0 || now - sampled >= 500) || music)
+        if ((sampled == 0 || now - sampled >= 500) || barMusic)
         {
             // Bar music is read on every tick; the platform's timeline is sampled less often.
-            clock = music ? app.Music.Timeline : app.Media.Timeline();
+            clock = barMusic ? app.Music.Timeline : app.Media.Timeline();
             sampled = now;
         }
         var (secs, _) = clock;
         // Between samples the platform position is carried forward by the elapsed ticks, but only
         // while it is playing. Example: a reading of 30.0 s taken 260 ms ago gives an estimate of
         // 30.26 s.
-        var est = secs + (music || media?.Playing != true ? 0 : (now - sampled) / 1000.0);
+        var est = secs + (barMusic || media?.Playing != true ? 0 : (now - sampled) / 1000.0);
         var line = lyric.At(est);
         if (line != shownLine)
         {
