@@ -46,7 +46,7 @@ public partial class Osd : Window
 
         // Brightness readings are posted to this window's dispatcher before any element is
         // touched, and always painted as light and unmuted.
-        brightness = new PanelBrightness(value => Dispatcher.BeginInvoke(new Action(() => Display(value, false, true))));
+        brightness = new PanelBrightness(value => Dispatcher.BeginInvoke(() => Display(value, false, true)));
         brightness.Start();
     }
 
