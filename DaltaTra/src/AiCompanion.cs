@@ -76,9 +76,9 @@ internal sealed class AiCompanion : IDisposable {
             var item = JsonSerializer.Deserialize<AiPetEvent>(
                         frame.AsSpan(0, used));
             // An event passes only if its detail is non-null and at most 1500 characters, which
-            // matches the script's cut, and its Reaction.Item2 is non-empty. The callback runs on
+            // matches the script's cut, and its Reaction.Words is non-empty. The callback runs on
             // the listener's thread-pool thread.
-            if (item?.detail is { Length: <= 1500 } && item.Reaction.Item2.Length > 0)
+            if (item?.detail is { Length: <= 1500 } && item.Reaction.Words.Length > 0)
                receive(item);
          } catch (OperationCanceledException) {
          } catch (JsonException) {
@@ -139,9 +139,9 @@ internal sealed class AiCompanion : IDisposable {
             var item = await received.Reader.ReadAsync(wait.Token).ConfigureAwait(false);
             if (item != reaction) throw new System.IO.InvalidDataException(
                $"Unexpected hook event for {source} {reaction.kind}.");
-            results.Add($"{source} {item.kind}: {item.Reaction.Item2}");
+            results.Add($"{source} {item.kind}: {item.Reaction.Words}");
          }
-         // Writes one summary line per case in the form source, kind, colon, Reaction.Item2.
+         // Writes one summary line per case in the form source, kind, colon, Reaction.Words.
          System.IO.File.WriteAllLines(System.IO.Path.Combine(outDir, "ai-events.txt"), results);
       } finally {
          // The script is removed even when a case throws.
