@@ -115,8 +115,8 @@ internal sealed class ClipboardWidget : IBarWidget
         if (source is null || !OpenClipboard(source.Handle)) return null;
         try
         {
-            bool skip = IsClipboardFormatAvailable(exclude), dated = IsClipboardFormatAvailable(include);
-            if (skip || !dated) return WidgetRules.CanKeep(skip, dated, null);
+            bool skip = IsClipboardFormatAvailable(exclude), hasFlag = IsClipboardFormatAvailable(include);
+            if (skip || !hasFlag) return WidgetRules.CanKeep(skip, hasFlag, null);
             nint handle = GetClipboardData(include);
             if (handle == 0 || GlobalSize(handle) < 4) return false;
             nint memory = GlobalLock(handle);
@@ -146,12 +146,12 @@ internal sealed class ClipboardWidget : IBarWidget
                 // Text takes priority over an image, and a "PNG" stream is the last fallback.
                 // Images are frozen before they are stored.
                 if (System.Windows.Clipboard.ContainsText()) clip = new(System.Windows.Clipboard.GetText());
-                else if (System.Windows.Clipboard.ContainsImage() is var hasImage && hasImage && System.Windows.Clipboard.GetImage() is { } image)
+                else if (System.Windows.Clipboard.ContainsImage() && System.Windows.Clipboard.GetImage() is { } image)
                 { image.Freeze(); clip = new(null, image); }
                 else if (System.Windows.Clipboard.GetData("PNG") is MemoryStream png)
                 {
-                    var source = BitmapFrame.Create(png, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                    source.Freeze(); clip = new(null, source);
+                    var frame = BitmapFrame.Create(png, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                    frame.Freeze(); clip = new(null, frame);
                 }
                 // An empty string is not stored, and nothing is stored if the clipboard changed
                 // during the read.
@@ -169,7 +169,7 @@ internal sealed class ClipboardWidget : IBarWidget
     private async void Paste(Clip clip, nint target, Action close, TextBlock status)
     {
         if (Paths.Preview || source is null) return;
-        if (target == 0 || !Native.IsWindowVisible(target) || WindowCapture.Process(target) == (ulong)Environment.ProcessId)
+        if (target == 0 || !Native.IsWindowVisible(target) || WindowCapture.Process(target) == Environment.ProcessId)
         { status.Text = "Focus a destination app first."; return; }
         try
         {
