@@ -190,13 +190,12 @@ internal sealed class ClipboardWidget : IBarWidget
         await Task.Delay(90);
         if (source is null || Native.GetForegroundWindow() != target || GetClipboardSequenceNumber() != sequence || System.Windows.Input.Keyboard.Modifiers != ModifierKeys.None)
             return;
-        // The same two keys are pressed with flag 0 and then released with flag key in reverse
+        // The same two keys are pressed with flag 0 and then released with KEYEVENTF_KEYUP in reverse
         // order.
-        const uint key = 2;
-        Native.keybd_event(0x11, 0, 0, Native.Ours);
+        Native.keybd_event(Native.Control, 0, 0, Native.Ours);
         Native.keybd_event(0x56, 0, 0, Native.Ours);
-        Native.keybd_event(0x56, 0, key, Native.Ours);
-        Native.keybd_event(0x11, 0, key, Native.Ours);
+        Native.keybd_event(0x56, 0, Native.KEYEVENTF_KEYUP, Native.Ours);
+        Native.keybd_event(Native.Control, 0, Native.KEYEVENTF_KEYUP, Native.Ours);
     }
     /* New clips visually refresh while this page remains open. */
     private event Action? redraw;
