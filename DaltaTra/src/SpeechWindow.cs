@@ -71,8 +71,7 @@ public sealed class SpeechWindow : W.Window
         var cond = W.Application.Current.TryFindResource("Cond") as M.FontFamily ?? new M.FontFamily("Segoe UI");
 
         // The bubble art — Win95 window bitmap, lifted whole, no recolor.
-        var classicBrush = new M.ImageBrush(Img("speech_box.png")) { Stretch = M.Stretch.Fill };
-        classic = classicBrush;
+        classic = new M.ImageBrush(Img("speech_box.png")) { Stretch = M.Stretch.Fill };
         box = new C.Border
         {
             Margin = new W.Thickness(0, 16, 0, 0),
