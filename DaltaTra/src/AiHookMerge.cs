@@ -45,7 +45,7 @@ internal static class AiHookMerge {
    /// removal.
    /// </summary>
    const string Added = " # Seltabex Bell notify";
-   // Permission and turn-end hooks only (docs/punch-list.md): Post*/Pre* events
+   // Permission and turn-end hooks only: Post*/Pre* events
    // fire per tool call and would drown any mean appetite. PermissionRequest needs
    // no matcher — the old Bash/Edit/Write/MultiEdit one would miss MCP tools.
    static readonly (string, string?, bool)[] events = [
