@@ -127,8 +127,8 @@ public static class PetRoutines
             }
             case DrinkResult.Dud:
                 return left
-                    ? (new[] { new PetStep("drinka1", 1, 0.5, Talk: "dud", Glug: 62), new PetStep("resultb", 1, 0.7) }, "Meh. Just water.")
-                    : (new[] { new PetStep("drinkb1", 1, 0.9, Talk: "dud", Glug: 50) }, "Ugh. Water?!");
+                    ? (new[] { new PetStep("drinka1", 1, 0.5, Talk: "dud", TalkAt: 62), new PetStep("resultb", 1, 0.7) }, "Meh. Just water.")
+                    : (new[] { new PetStep("drinkb1", 1, 0.9, Talk: "dud", TalkAt: 50) }, "Ugh. Water?!");
             // The gulp is followed by whichever Puke variant r picks, so this routine also ends
             // getting back up.
             case DrinkResult.Sick:
@@ -142,8 +142,8 @@ public static class PetRoutines
 
     public static PetStep[] Good(bool left) => new[]
     {
-        left ? new PetStep("drinka2", 1, 1d, Talk: "drank", Glug: 44)
-             : new PetStep("drinkb2", 1, 1d, Talk: "drank", Glug: 50),
+        left ? new PetStep("drinka2", 1, 1d, Talk: "drank", TalkAt: 44)
+             : new PetStep("drinkb2", 1, 1d, Talk: "drank", TalkAt: 50),
     };
 
     /// <summary>
@@ -181,8 +181,8 @@ public static class PetRoutines
         // Half the time this is the ducking version with a down_arm step; otherwise it is queasy
         // with 3 rather than 2, then the full puke and a splash.
         if (r.Next(2) != 0)
-            return new[] { new PetStep("queasy", 2, 0d, Talk: "woozy"), new PetStep("puke_duck", 1, 0d, Talk: "puke", Glug: 18), new("down_arm", 2), Rise[0] };
-        return new[] { new PetStep("queasy", 3, 0d, Talk: "woozy"), new PetStep("puke", 1, 0d, Talk: "puke", Glug: 86), new PetStep("puke_splash", 1), Rise[0] };
+            return new[] { new PetStep("queasy", 2, 0d, Talk: "woozy"), new PetStep("puke_duck", 1, 0d, Talk: "puke", TalkAt: 18), new("down_arm", 2), Rise[0] };
+        return new[] { new PetStep("queasy", 3, 0d, Talk: "woozy"), new PetStep("puke", 1, 0d, Talk: "puke", TalkAt: 86), new PetStep("puke_splash", 1), Rise[0] };
     }
 
     /// <summary>She lurks for a while, then rises.</summary>
@@ -235,5 +235,5 @@ public static class PetRoutines
     /// A one-element array; KnockOut and Puke both end their routines with the Rise[0] element from
     /// it.
     /// </summary>
-    public static readonly PetStep[] Rise = { new PetStep("rise", 1, 0.8, Talk: "recover", Glug: 18) };
+    public static readonly PetStep[] Rise = { new PetStep("rise", 1, 0.8, Talk: "recover", TalkAt: 18) };
 }

@@ -258,7 +258,7 @@ internal sealed class PetWindow : Window
         if (dancing && table!.Anims[s.Clip] == PetRoutines.PumpFrames
             && app.TryBeat(out var beats, out var bpm) && beats >= 0 && bpm > 0)
             frame = PetRoutines.FistPumpFrame(beats, bpm);
-        if (s.Talk != null && at == Math.Min(Math.Max(0, s.Glug), order.Length - 1))
+        if (s.Talk != null && at == Math.Min(Math.Max(0, s.TalkAt), order.Length - 1))
             // A take's line cuts in; her own chatter waits for a line already in hand.
             Voice.Say(s.Talk, polite: !take);
         ShowFrame(s.Clip, frame);
