@@ -55,10 +55,7 @@ public sealed class PetVoice
         }
     }
 
-    /// <summary>
-    /// Because the check is is not true, a null App.Quiet counts as not quiet.
-    /// </summary>
-    private bool VoiceEnabled => app.Settings.PetVoice && !app.Settings.PetQuiet && App.Quiet is not true;
+    private bool VoiceEnabled => app.Settings.PetVoice && !app.Settings.PetQuiet && !App.Quiet;
 
     /// <summary>One in-flight speech: its lines, queued. A new line stops the old one.</summary>
     public bool Say(string cat, bool polite = false)
