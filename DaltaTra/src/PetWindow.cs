@@ -39,7 +39,7 @@ internal sealed class PetWindow : Window
     /// <summary>
     /// Her height at stage scale 1; the shot trick's scale is worked out against it.
     /// </summary>
-    private const double BaseHeight = 300;
+    internal const double BaseHeight = 300;
     /// <summary>The same small overlap Companion uses to sit her on the bar's top edge.</summary>
     private const double BarOverlap = 3;
     /// <summary>How much of her stays in view while she is tucked at the edge.</summary>

@@ -311,7 +311,7 @@ sealed class ShotTrick : Window
             new DoubleAnimation(0, TimeSpan.FromMilliseconds(420)) { EasingFunction = Out });
         // Pet scale is half the screen height over 300, capped at 2: a 1080 px high screen gives
         // 1.8 and a 1440 px one gives 2.
-        double scale = Math.Min(2, Height * 0.50 / 300);
+        double scale = Math.Min(2, Height * 0.50 / PetWindow.BaseHeight);
         // She stands centred, just below where the counter's top edge comes to rest.
         pet.TakeStage(scale, new Point(Width / 2, counterTop + 8), this);
         NewRound();
