@@ -245,7 +245,7 @@ sealed class ShotTrick : Window
     private static BitmapSource[] Frames(string prefix) =>
         Directory.GetFiles(Path.Combine(Stage, "glass"), prefix + "_*.png")
             .OrderBy(f => f)
-            .Select(f => (BitmapSource)Art("glass", Path.GetFileNameWithoutExtension(f)))
+            .Select(f => Art("glass", Path.GetFileNameWithoutExtension(f)))
             .ToArray();
 
     /// Plays a stage sound, now or after a delay, unless UI sounds are off
@@ -259,7 +259,7 @@ sealed class ShotTrick : Window
             // Delayed sounds check leaving when they fire, so any queued before Leave stay silent;
             // clicks are exempt.
             if (leaving && name != "ClickButton") return; // the curtain has fallen
-            var m = new System.Windows.Media.MediaPlayer { Volume = 0.7 };
+            var m = new MediaPlayer { Volume = 0.7 };
             m.MediaEnded += (_, _) => { m.Close(); playing.Remove(m); };
             m.Open(new Uri(Path.Combine(Stage, "sfx", name + ".wav")));
             m.Play();
