@@ -148,7 +148,7 @@ internal sealed class AffectionPanel
 
     private static FrameworkElement Section(string title, TextBlock detail)
     {
-        var row = (FrameworkElement)Pair(Head(title), detail);
+        var row = Pair(Head(title), detail);
         row.Margin = new(0, 12, 0, 7);
         return row;
     }
@@ -274,10 +274,10 @@ internal sealed class AffectionPanel
             rows.Add(job =>
             {
                 var done = state.Count(job.Action);
-                var friendly = job.Action is AffectionAction.Company;
+                var company = job.Action is AffectionAction.Company;
                 // Company progress is counted in seconds and needs three times the goal, with its
                 // reward shown per hour; the others only need the goal itself.
-                var reached = done >= job.Goal * (friendly ? 3 : 1);
+                var reached = done >= job.Goal * (company ? AffectionProgress.CompanyHours : 1);
                 label.Text = job.Label;
                 star.Fill = CompanionCard.Brush(reached ? "Pink" : "Dim");
                 star.Opacity = reached ? 1 : .55;
@@ -285,11 +285,11 @@ internal sealed class AffectionPanel
                 // prints raw seconds. Other counts are capped at the goal, so 5 of 3 shows "3 /
                 // 3".
                 count.Text = job.Action is AffectionAction.Company
-                    ? $"{done / 3600}h {done / 60 % 60:00}m / 3h"
+                    ? $"{done / AffectionProgress.Hour}h {done / 60 % 60:00}m / {AffectionProgress.CompanyHours}h"
                     : job.Action is AffectionAction.Music
                         ? $"{done} / 60 sec"
                         : $"{Math.Min(done, job.Goal)} / {job.Goal}";
-                reward.Text = reached ? "Done" : friendly ? $"+{job.Points} / hour" : $"+{job.Points} pt";
+                reward.Text = reached ? "Done" : company ? $"+{job.Points} / hour" : $"+{job.Points} pt";
                 reward.Foreground = CompanionCard.Brush(reached ? "Blush" : "Petal");
             });
         }
@@ -303,7 +303,7 @@ internal sealed class AffectionPanel
         var track = new UniformGrid { Rows = 1, Margin = new(-2, 9, -2, 0) };
         // One segment per weekly stamp; the first WeekCount segments are painted pink on each
         // Refresh.
-        for (var i = 0; i < 8; i++)
+        for (var i = 0; i < AffectionProgress.WeekGoal; i++)
             track.Children.Add(new Border { Height = 7, CornerRadius = new(2), Margin = new(2, 0, 2, 0) });
         chart.Children.Add(track);
         page.Children.Add(Strip(chart));
@@ -337,7 +337,7 @@ internal sealed class AffectionPanel
             // earlier contents.
             foreach (var (set, job) in rows.Zip(AffectionProgress.Missions(state.Day))) set(job);
             week.Text = $"{state.Monday:MMM d} – {state.Monday.AddDays(6):MMM d}";
-            stamps.Text = $"One stamp per mission or hour together     {state.WeekCount} / 8";
+            stamps.Text = $"One stamp per mission or hour together     {state.WeekCount} / {AffectionProgress.WeekGoal}";
             // Finds the cheapest reward, across all perks, priced above the current points; with
             // 72 points that is the lowest price over 72. MinBy yields null when nothing is left,
             // which selects the "All rewards unlocked" text.
@@ -345,8 +345,8 @@ internal sealed class AffectionPanel
                 .Where(item => item.Points > state.Points).MinBy(item => item.Points);
             footer.Text = further is null ? "All rewards unlocked" : $"Up next   ·   {further.Name} at {further.Points} pt";
             // The 20-point bonus reads as earned only when the count is exactly 8.
-            bonus.Text = state.WeekCount is 8 ? $"+{20} earned" : $"+{20} pt";
-            for (var i = 0; i < 8; i++)
+            bonus.Text = state.WeekCount is AffectionProgress.WeekGoal ? $"+{AffectionProgress.WeekPrize} earned" : $"+{AffectionProgress.WeekPrize} pt";
+            for (var i = 0; i < AffectionProgress.WeekGoal; i++)
                 ((Border)track.Children[i]).Background = CompanionCard.Brush(i < state.WeekCount ? "Pink" : "Plum");
             // The button shows only while the state allows serving and tea has not been served
             // yet; otherwise it collapses and frees its space.
