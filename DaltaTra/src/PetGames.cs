@@ -275,7 +275,7 @@ sealed class PetGames(App app)
             board = new int[rows, cols];
             if (connect)
             {
-                var throws = new UniformGrid { Columns = cols, Margin = new(0, 0, 0, 5) };
+                var columns = new UniformGrid { Columns = cols, Margin = new(0, 0, 0, 5) };
                 for (int c = 0; c < cols; c++)
                 {
                     int col = c;
@@ -285,9 +285,9 @@ sealed class PetGames(App app)
                     // For connect four, moves holds only the 7 column buttons, so index c is the
                     // column that UpdateBoard enables or disables.
                     moves.Add(b);
-                    throws.Children.Add(b);
+                    columns.Children.Add(b);
                 }
-                game.Children.Add(throws);
+                game.Children.Add(columns);
             }
             var grid = new UniformGrid { Columns = cols, Rows = rows, Width = connect ? 448 : 270,
                 HorizontalAlignment = HorizontalAlignment.Left };
