@@ -39,7 +39,7 @@ internal sealed class PetWindow : Window
     /// <summary>
     /// Her height at stage scale 1; the shot trick's scale is worked out against it.
     /// </summary>
-    private const double BaseHeight = 300;
+    internal const double BaseHeight = 300;
     /// <summary>The same small overlap Companion uses to sit her on the bar's top edge.</summary>
     private const double BarOverlap = 3;
     /// <summary>How much of her stays in view while she is tucked at the edge.</summary>
@@ -258,7 +258,7 @@ internal sealed class PetWindow : Window
         if (dancing && table!.Anims[s.Clip] == PetRoutines.PumpFrames
             && app.TryBeat(out var beats, out var bpm) && beats >= 0 && bpm > 0)
             frame = PetRoutines.FistPumpFrame(beats, bpm);
-        if (s.Talk != null && at == Math.Min(Math.Max(0, s.Glug), order.Length - 1))
+        if (s.Talk != null && at == Math.Min(Math.Max(0, s.TalkAt), order.Length - 1))
             // A take's line cuts in; her own chatter waits for a line already in hand.
             Voice.Say(s.Talk, polite: !take);
         ShowFrame(s.Clip, frame);

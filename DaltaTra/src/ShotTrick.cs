@@ -245,7 +245,7 @@ sealed class ShotTrick : Window
     private static BitmapSource[] Frames(string prefix) =>
         Directory.GetFiles(Path.Combine(Stage, "glass"), prefix + "_*.png")
             .OrderBy(f => f)
-            .Select(f => (BitmapSource)Art("glass", Path.GetFileNameWithoutExtension(f)))
+            .Select(f => Art("glass", Path.GetFileNameWithoutExtension(f)))
             .ToArray();
 
     /// Plays a stage sound, now or after a delay, unless UI sounds are off
@@ -259,7 +259,7 @@ sealed class ShotTrick : Window
             // Delayed sounds check leaving when they fire, so any queued before Leave stay silent;
             // clicks are exempt.
             if (leaving && name != "ClickButton") return; // the curtain has fallen
-            var m = new System.Windows.Media.MediaPlayer { Volume = 0.7 };
+            var m = new MediaPlayer { Volume = 0.7 };
             m.MediaEnded += (_, _) => { m.Close(); playing.Remove(m); };
             m.Open(new Uri(Path.Combine(Stage, "sfx", name + ".wav")));
             m.Play();
@@ -311,7 +311,7 @@ sealed class ShotTrick : Window
             new DoubleAnimation(0, TimeSpan.FromMilliseconds(420)) { EasingFunction = Out });
         // Pet scale is half the screen height over 300, capped at 2: a 1080 px high screen gives
         // 1.8 and a 1440 px one gives 2.
-        double scale = Math.Min(2, Height * 0.50 / 300);
+        double scale = Math.Min(2, Height * 0.50 / PetWindow.BaseHeight);
         // She stands centred, just below where the counter's top edge comes to rest.
         pet.TakeStage(scale, new Point(Width / 2, counterTop + 8), this);
         NewRound();
