@@ -138,7 +138,7 @@ static class WindowGhost
         var clockMs = clock.ElapsedMilliseconds;
         var duration = WindowFlight.DurationMs(style, restoring);
         var loop = new DispatcherFrame();
-        var clock2 = new Stopwatch();
+        var frameClock = new Stopwatch();
         var handedOff = false;
         var settled = 0;
         // A minimize ends at duration. A restore completes done at duration, so the caller can go
@@ -148,7 +148,7 @@ static class WindowGhost
         // a target, it needs three frames in which the target is not iconic and is visible.
         EventHandler rendering = (_, _) =>
         {
-            var elapsed = clock2.Elapsed.TotalMilliseconds;
+            var elapsed = frameClock.Elapsed.TotalMilliseconds;
             if ((stop.IsCancellationRequested && !handedOff) || !WindowAnimationSystem.CanAnimate() ||
                 !WindowCapture.DesktopAvailable() ||
                 (!restoring && WindowCapture.CoversMonitor(Native.GetForegroundWindow())) ||
@@ -191,9 +191,9 @@ static class WindowGhost
             EventTick = 0;
             if (Environment.GetEnvironmentVariable("SELTABEX_FLIGHT_LOG") != null)
                 Paths.Log($"flight lag: queue {Stopwatch.GetElapsedTime(queued).TotalMilliseconds - clock.ElapsedMilliseconds:0} ms, surface {clockMs} ms, first frame {surfaceMs} ms");
-            // clock2 starts just before the first Rendering event, so frame timing counts from
+            // frameClock starts just before the first Rendering event, so frame timing counts from
             // zero there, not from staging.
-            clock2.Start();
+            frameClock.Start();
             flying = true;
             CompositionTarget.Rendering += rendering;
             // Pushes a nested frame that keeps the lane pumping until loop.Continue is false.
