@@ -237,11 +237,11 @@ internal static class WindowCapture
                 var resized = new TransformedBitmap(image, new System.Windows.Media.ScaleTransform(scale, scale));
                 // The scaled pixels are read into a new array and rebuilt as a plain BitmapSource,
                 // so the snapshot does not hold the cropped and transformed chain.
-                int stride2 = resized.PixelWidth * 4;
-                var data = new byte[stride2 * resized.PixelHeight];
-                resized.CopyPixels(data, stride2, 0);
+                int resizedStride = resized.PixelWidth * 4;
+                var data = new byte[resizedStride * resized.PixelHeight];
+                resized.CopyPixels(data, resizedStride, 0);
                 image = BitmapSource.Create(resized.PixelWidth, resized.PixelHeight, 96, 96,
-                    System.Windows.Media.PixelFormats.Bgr32, null, data, stride2);
+                    System.Windows.Media.PixelFormats.Bgr32, null, data, resizedStride);
             }
             // Freezing lets the image be used on a thread other than the one that made it.
             image.Freeze();
