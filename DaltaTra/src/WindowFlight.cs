@@ -67,7 +67,7 @@ internal static class WindowFlight
         double dx = button.X + button.Width / 2 - window.X - window.Width / 2;
         double dy = button.Y + button.Height / 2 - window.Y - window.Height / 2;
         double e, f;
-        (FlightRect, double) frame = style switch
+        return style switch
         {
             // Shrink toward the button: top edge and bottom edge measured separately.
             MinimizeStyle.Genie => Pour(),
@@ -75,7 +75,6 @@ internal static class WindowFlight
             MinimizeStyle.Drift => Suck(t * Math.Min(1, Math.Min(36, window.Height * .14) / Math.Max(1, Math.Sqrt(dx * dx + dy * dy)))),
             _ => Suck(0)
         };
-        return frame;
 
         (FlightRect, double) Suck(double lift)
         {
