@@ -15,15 +15,15 @@ namespace DaltaTra;
 /// </summary>
 static class Overlay
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] private static extern nint GetStyle(nint hwnd, int index);
-    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")] private static extern nint SetStyle(nint hwnd, int index, nint style);
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] private static extern nint GetWindowLongPtr(nint hwnd, int index);
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")] private static extern nint SetWindowLongPtr(nint hwnd, int index, nint style);
 
     public static void Passive(Window window)
     {
         nint hwnd = new WindowInteropHelper(window).Handle;
         // Needs a real handle, so call it once the window's source exists; ORing keeps the styles
         // already set.
-        SetStyle(hwnd, -20 /*GWL_EXSTYLE*/, GetStyle(hwnd, -20 /*GWL_EXSTYLE*/) | 0x08000000 /*WS_EX_NOACTIVATE*/ | 0x80 /*WS_EX_TOOLWINDOW*/ | 0x20 /*WS_EX_TRANSPARENT*/);
+        SetWindowLongPtr(hwnd, -20 /*GWL_EXSTYLE*/, GetWindowLongPtr(hwnd, -20 /*GWL_EXSTYLE*/) | 0x08000000 /*WS_EX_NOACTIVATE*/ | 0x80 /*WS_EX_TOOLWINDOW*/ | 0x20 /*WS_EX_TRANSPARENT*/);
     }
 
     /// <summary>Top of the taskbar, for a window sitting at the bottom of the screen.</summary>
