@@ -23,7 +23,7 @@ internal sealed class MinimizeButtonWatch : IDisposable
     /// <summary>
     /// Matches the low-level mouse hook's data; only pt is read.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)] struct MSLL { public POINT pt; public uint data, flags, time; public nint extra; }
+    [StructLayout(LayoutKind.Sequential)] struct MSLLHOOKSTRUCT { public POINT pt; public uint data, flags, time; public nint extra; }
     [StructLayout(LayoutKind.Sequential)] struct MSG { public nint hwnd; public uint message; public nint w, l; public uint time; public int x, y; }
 
     delegate nint Proc(int code, nint w, nint l);
@@ -75,7 +75,7 @@ internal sealed class MinimizeButtonWatch : IDisposable
         // quickly and does not hold up system input.
         if (code >= 0 && ((int)w == WM_LBUTTONDOWN || (int)w == WM_LBUTTONUP))
         {
-            POINT at = Marshal.PtrToStructure<MSLL>(l).pt;
+            POINT at = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(l).pt;
             bool down = (int)w == WM_LBUTTONDOWN;
             ui.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                 (down ? (Action<POINT>)Down : Up).Invoke(at)));
@@ -112,7 +112,7 @@ internal sealed class MinimizeButtonWatch : IDisposable
 
     public void Dispose()
     {
-        // 18 is WM_QUIT; if the thread never recorded its id, nothing is posted.
-        if (threadId != 0) PostThreadMessage(threadId, 18, 0, 0);
+        // If the thread never recorded its id, nothing is posted.
+        if (threadId != 0) PostThreadMessage(threadId, Native.WM_QUIT, 0, 0);
     }
 }
