@@ -190,9 +190,9 @@ public partial class Switcher : Window
         {
             // Shift and the blocking modifiers are read only for a Tab press with Alt held, the
             // one case SwitchCycle uses them.
-            bool forward = key == Native.Tab && down && alt;
-            lock (cycle) return cycle.Key(key, down, alt, forward && Held(Native.Shift),
-                forward && (Held(Native.Control) || Held(Native.LeftWin) || Held(Native.RightWin)),
+            bool altTab = key == Native.Tab && down && alt;
+            lock (cycle) return cycle.Key(key, down, alt, altTab && Held(Native.Shift),
+                altTab && (Held(Native.Control) || Held(Native.LeftWin) || Held(Native.RightWin)),
                 reverse => ready && Dispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() =>
                 {
                     if (!Move(reverse))
@@ -416,13 +416,13 @@ public partial class Switcher : Window
         // chord.
         if (Held(Native.Control) || Held(Native.LeftWin) || Held(Native.RightWin)) return;
         // Alt is pressed and released only when the user is not already holding it, so a held Alt
-        // keeps the native switcher open. Flag 2 marks a key release, and every event carries
+        // keeps the native switcher open. KEYEVENTF_KEYUP marks a key release, and every event carries
         // Native.Ours as its extra information.
         bool altHeld = Held(Native.Alt);
         if (!altHeld) Native.keybd_event(Native.Alt, 0, 0, Native.Ours);
         Native.keybd_event(Native.Tab, 0, 0, Native.Ours);
-        Native.keybd_event(Native.Tab, 0, 2, Native.Ours);
-        if (!altHeld) Native.keybd_event(Native.Alt, 0, 2, Native.Ours);
+        Native.keybd_event(Native.Tab, 0, Native.KEYEVENTF_KEYUP, Native.Ours);
+        if (!altHeld) Native.keybd_event(Native.Alt, 0, Native.KEYEVENTF_KEYUP, Native.Ours);
     }
 
     private void ReleaseThumbnails()
