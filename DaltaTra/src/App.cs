@@ -1013,7 +1013,7 @@ public partial class App : Application
 		Settings.EnabledWidgets = new();
 		Settings.City = null;
 		PlayerShots(outDir);
-		Round14Shots(outDir);
+		PanelShots(outDir);
 		LevelShots(outDir);
 		QuickShots(outDir);
 		Settings.ShowSeltabexSprite = Settings.UiSounds = true;
@@ -1185,9 +1185,9 @@ public partial class App : Application
 		FlightShots(outDir);
 	}
 
-	//  Every surface Round 14 redrafted, rendered from the exact component and
+	//  Every panel and card, rendered from the exact component and
 	//  feature instances the running shell would show.
-	void Round14Shots(string outDir)
+	void PanelShots(string outDir)
 	{
 		// Every panel is built from the component's own preview entry point and rendered over a
 		// transparent background.
