@@ -303,16 +303,16 @@ public partial class App : Application
 			Environment.SetEnvironmentVariable("SELTABEX_FLIGHT_LOG", "1");
 			// A fixed 48×40 target centred horizontally and 52 units above the bottom of the
 			// primary screen; on a 1920-wide screen its left edge is 936.
-			var screen = new FlightRect(SystemParameters.PrimaryScreenWidth / 2 - 24, SystemParameters.PrimaryScreenHeight - 52, 48, 40);
+			var target = new FlightRect(SystemParameters.PrimaryScreenWidth / 2 - 24, SystemParameters.PrimaryScreenHeight - 52, 48, 40);
 			// The armed transitions never report fullscreen and receive no fullscreen collection.
-			var armed = new WindowTransitions(MinimizePolicy.Parse(miniStyle), _ => screen, () => false, null);
-			var window = new Timer { Interval = TimeSpan.FromMilliseconds(500) };
+			var armed = new WindowTransitions(MinimizePolicy.Parse(miniStyle), _ => target, () => false, null);
+			var ticker = new Timer { Interval = TimeSpan.FromMilliseconds(500) };
 			// A small state machine advanced by the 500 ms timer, run twice. It watches the window
 			// and covers it after 2.5 s, minimizes it, waits 1.2 s, then activates it with a
 			// restore. Phase 6 matches no case, so the ticks go idle until shutdown.
 			var phase = 0;
 			var phaseAt = Environment.TickCount64;
-			window.Tick += (_, _) =>
+			ticker.Tick += (_, _) =>
 			{
 				// The window comes from a separate --miniwindow process whose title matches this
 				// string.
@@ -353,7 +353,7 @@ public partial class App : Application
 					break;
 				}
 			};
-			window.Start();
+			ticker.Start();
 			var shut = new Timer { Interval = TimeSpan.FromSeconds(seconds) };
 			// The transitions are disposed before exit even if the phases have not finished.
 			shut.Tick += (_, _) => { shut.Stop(); armed.Dispose(); Shutdown(); };
@@ -380,14 +380,14 @@ public partial class App : Application
 			using var listener = new BeatListener();
 			listener.Start();
 			using var csv = new StreamWriter(listenOut);
-			var stage = System.Diagnostics.Stopwatch.StartNew();
+			var clock = System.Diagnostics.Stopwatch.StartNew();
 			// Blocks the UI thread with Sleep and writes one row every 250 ms. A row holds the
 			// elapsed time and either the tempo and beat position or a dash when no beat is
 			// locked.
-			while (stage.Elapsed.TotalSeconds < duration)
+			while (clock.Elapsed.TotalSeconds < duration)
 			{
 				System.Threading.Thread.Sleep(250);
-				csv.WriteLine(listener.TryBeat(out var beat, out var bpm) ? $"{stage.Elapsed.TotalSeconds:F2} bpm={bpm:F1} beat={beat:F2}" : $"{stage.Elapsed.TotalSeconds:F2} -");
+				csv.WriteLine(listener.TryBeat(out var beat, out var bpm) ? $"{clock.Elapsed.TotalSeconds:F2} bpm={bpm:F1} beat={beat:F2}" : $"{clock.Elapsed.TotalSeconds:F2} -");
 			}
 			Shutdown();
 			return;
@@ -699,8 +699,8 @@ public partial class App : Application
 		// When Paths.Midnight is set and no pet bundle is installed, a Companion window stands in
 		// for the pet.
 		var bundleExists = File.Exists(Path.Combine(AppContext.BaseDirectory, "Assets", "pet", "pet.json"));
-		var worksheet = Paths.Midnight && !bundleExists;
-		if (worksheet)
+		var companionOnly = Paths.Midnight && !bundleExists;
+		if (companionOnly)
 		{
 			if (on && companion == null)
 			{
