@@ -951,7 +951,7 @@ public partial class App : Application
 		// Calls from other threads are posted to the UI thread and dropped once dispatcher
 		// shutdown has begun.
 		void Cleanup(Action action) { try { action(); } catch (Exception ex) { Paths.Log("cleanup: " + ex.Message); } }	//One stubborn component must not strand the others
-		if (!Dispatcher.CheckAccess()) { if (!Dispatcher.HasShutdownStarted) Dispatcher.BeginInvoke((Action)Quit); return; }
+		if (!Dispatcher.CheckAccess()) { if (!Dispatcher.HasShutdownStarted) Dispatcher.BeginInvoke(Quit); return; }
 		// A second call, from a crash handler or session end, returns here.
 		if (quitting) return;
 		quitting = true;

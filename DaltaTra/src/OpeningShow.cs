@@ -28,7 +28,7 @@ static class OpeningShow
                 // shown down to 40, so 55 is then skipped.
                 if (p < shown + 20) return;
                 shown = p - p % 20;
-                app.Dispatcher.BeginInvoke(new Action(() => Toast.Show("Opening night", $"Fetching the opening… {shown}%", "\uE896")));
+                app.Dispatcher.BeginInvoke(() => Toast.Show("Opening night", $"Fetching the opening… {shown}%", "\uE896"));
             });
             if (!fetched)
             {
@@ -52,11 +52,11 @@ static class OpeningShow
                 return;
             }
             screen.EnableRaisingEvents = true;
-            screen.Exited += (_, _) => app.Dispatcher.BeginInvoke(new Action(() =>
+            screen.Exited += (_, _) => app.Dispatcher.BeginInvoke(() =>
             {
                 if (resume) app.Music.Start();
                 after?.Invoke();
-            }));
+            });
         }
         catch (Exception e)
         {
