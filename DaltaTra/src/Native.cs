@@ -93,10 +93,10 @@ internal static class Native
     /// </summary>
     public static void SendWinCombo(byte vk)
     {
-        keybd_event(0x5B, 0, 0, Ours);
+        keybd_event(LeftWin, 0, 0, Ours);
         keybd_event(vk, 0, 0, Ours);
-        keybd_event(vk, 0, 0x0002, Ours);
-        keybd_event(0x5B, 0, 0x0002, Ours);
+        keybd_event(vk, 0, KEYEVENTF_KEYUP, Ours);
+        keybd_event(LeftWin, 0, KEYEVENTF_KEYUP, Ours);
     }
 
     [StructLayout(LayoutKind.Sequential)]
