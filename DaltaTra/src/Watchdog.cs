@@ -61,13 +61,13 @@ internal static class Watchdog
                     // The hotkey thread writes this and the main thread reads it. It stays 0 if
                     // the hotkey thread has not run yet, and in that case no quit message is
                     // posted.
-                    uint watchdogThread = 0;
+                    uint hotkeyThreadId = 0;
 
                     // The recovery hotkey: while the shell hangs,
                     // Ctrl+Alt+Shift+End from this independent thread kills it.
                     var hotkeyThread = new Thread(() =>
                     {
-                        watchdogThread = Native.GetCurrentThreadId();
+                        hotkeyThreadId = Native.GetCurrentThreadId();
                         if (!Native.RegisterHotKey(
                                 IntPtr.Zero, HotkeyRecoveryId,
                                 ModControl | ModAlt | ModShift | ModNoRepeat, VkEnd))
@@ -104,8 +104,8 @@ internal static class Watchdog
 
                     // Wake the hotkey thread's blocking GetMessage so it can
                     // unregister and exit before this process ends.
-                    if (watchdogThread != 0)
-                        Native.PostThreadMessage(watchdogThread, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
+                    if (hotkeyThreadId != 0)
+                        Native.PostThreadMessage(hotkeyThreadId, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
                     // The wait is capped at one second. The thread is a background thread, so it
                     // cannot keep the process alive if it is still blocked.
                     hotkeyThread.Join(1000);
