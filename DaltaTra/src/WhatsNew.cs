@@ -106,8 +106,8 @@ internal static class WhatsNew
                 go = Link(tag.Groups[1].Value);
                 text = text[..tag.Index];
             }
-            var bld = CompanionCard.Text(text, 15, "Blush");
-            if (!bullet) { bld.Margin = new Thickness(0, 6, 0, 4); list.Children.Add(bld); continue; }   // heading
+            var label = CompanionCard.Text(text, 15, "Blush");
+            if (!bullet) { label.Margin = new Thickness(0, 6, 0, 4); list.Children.Add(label); continue; }   // heading
 
             var row = new DockPanel {Margin = new Thickness(0, 3, 0, 3)};
             var mark = CompanionCard.Text("✦", 13, "Pink");
@@ -128,7 +128,7 @@ internal static class WhatsNew
                 DockPanel.SetDock(show, Dock.Right);
                 row.Children.Add(show);
             }
-            row.Children.Add(bld);
+            row.Children.Add(label);
             list.Children.Add(row);
         }
         list.Margin = new Thickness(0, 10, 14, 0);
