@@ -215,11 +215,11 @@ internal sealed class TaskPreview : Window
         // PointToScreen gives device pixels, and these factors convert them to DIPs; at 150%
         // scaling M11 is 1/1.5, so an origin of 600 becomes 400, and a 48-wide anchor gives x =
         // 424.
-        double dx = source?.CompositionTarget.TransformFromDevice.M11 ?? 1;
-        double dy = source?.CompositionTarget.TransformFromDevice.M22 ?? 1;
+        double scaleX = source?.CompositionTarget.TransformFromDevice.M11 ?? 1;
+        double scaleY = source?.CompositionTarget.TransformFromDevice.M22 ?? 1;
         var origin = anchor.PointToScreen(new Point(0, 0));
-        double x = origin.X * dx + anchor.ActualWidth / 2;
-        double y = origin.Y * dy;
+        double x = origin.X * scaleX + anchor.ActualWidth / 2;
+        double y = origin.Y * scaleY;
         // An anchor at the very bottom edge is treated as if it sat 84 DIPs up, so the popup still
         // clears it.
         if (y > SystemParameters.PrimaryScreenHeight - 8)
